@@ -1,0 +1,15 @@
+namespace SpaceVox.Net
+{
+    /// <summary>
+    /// Offline is the default value, the state before sign-in.
+    /// </summary>
+    public enum SessionState
+    {
+        Offline,
+        SigningIn,
+        Ready,
+        Hosting,
+        Joining,
+        Connected,
+    }
+}

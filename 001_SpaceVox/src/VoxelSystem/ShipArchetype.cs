@@ -1,0 +1,14 @@
+namespace SpaceVox.VoxelSystem
+{
+    /// <summary>
+    /// Dart is first and so is the default archetype.
+    /// </summary>
+    public enum ShipArchetype
+    {
+        Dart,
+        Lance,
+        Barge,
+        Manta,
+        Bastion,
+    }
+}
