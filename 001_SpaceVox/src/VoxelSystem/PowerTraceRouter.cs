@@ -51,6 +51,32 @@ namespace SpaceVox.VoxelSystem
         int[] previous = new int[0];
         int[] reuse = new int[0];
 
+        /// <summary>
+        /// One trace per link, in link order: routed through the hull where a path exists,
+        /// else the straight fallback. Reuse counts start fresh on every call.
+        /// </summary>
+        public void Route(VoxelGrid grid, List<PowerLink> links, List<PowerTrace> results)
+        {
+            results.Clear();
+            int width = grid.size.x, height = grid.size.y;
+            int states = width * height * 5;
+            if (best.Length < states)
+            {
+                best = new int[states];
+                previous = new int[states];
+            }
+            if (reuse.Length < width * height) reuse = new int[width * height];
+            System.Array.Clear(reuse, 0, reuse.Length);
+
+            for (int i = 0; i < links.Count; i++)
+            {
+                var trace = new PowerTrace { link = links[i] };
+                if (!TryRoute(grid, width, height, links[i].energyCell, links[i].systemCell, trace))
+                    Fallback(links[i].energyCell, links[i].systemCell, trace);
+                results.Add(trace);
+            }
+        }
+
         bool TryRoute(VoxelGrid grid, int width, int height, Vector3Int from, Vector3Int to, PowerTrace trace)
         {
             if (from.x < 0 || from.y < 0 || from.x >= width || from.y >= height) return false;
@@ -87,7 +113,7 @@ namespace SpaceVox.VoxelSystem
                     if (nx < 0 || ny < 0 || nx >= width || ny >= height) continue;
                     // Empty cells are walls; only occupied cells carry a wire. The start cell
                     // itself is not checked.
-                    if (grid.TypeAt(new Vector3Int(nx, ny, 0)) == VoxelType.None) continue;
+                    if (grid.TypeAt(new Vector3Int(nx, ny, 0)) == VoxelType.Empty) continue;
 
                     // Reuse is read before this wire is counted, so a wire does not pay for
                     // itself. Example: a straight step into a cell two wires already use costs 10

@@ -553,7 +553,7 @@ namespace SpaceVox.VoxelSystem
                         // The bar sits half a thickness inside the face plane: on the plane itself
                         // a strip that slightly overlaps the block behind it wins only half its
                         // fragments and falls through completely wherever it spans a seam.
-                        if (Grid.TypeAt(cell + outward[f]) != VoxelType.None)
+                        if (Grid.TypeAt(cell + outward[f]) != VoxelType.Empty)
                         {
                             continue;
                         }
@@ -703,7 +703,7 @@ namespace SpaceVox.VoxelSystem
             // the cell. This only holds while the grid size matches the one the colliders were
             // built for, which is why ExpandGrid rebuilds them.
             cell = Vector3Int.RoundToInt(box.center / voxelSize + GridCenterCells);
-            return Grid.TypeAt(cell) != VoxelType.None;
+            return Grid.TypeAt(cell) != VoxelType.Empty;
         }
 
         // A Weapon voxel may only be grafted with open space or another Weapon ahead of it, a
@@ -723,12 +723,12 @@ namespace SpaceVox.VoxelSystem
             if (type == VoxelType.Weapon)
             {
                 VoxelType ahead = Grid.TypeAt(cell + forward);
-                return ahead == VoxelType.None || ahead == VoxelType.Weapon;
+                return ahead == VoxelType.Empty || ahead == VoxelType.Weapon;
             }
             if (type == VoxelType.Thruster)
             {
                 VoxelType behind = Grid.TypeAt(cell - forward);
-                return behind == VoxelType.None || behind == VoxelType.Thruster;
+                return behind == VoxelType.Empty || behind == VoxelType.Thruster;
             }
             return true;
         }
@@ -849,7 +849,7 @@ namespace SpaceVox.VoxelSystem
                 return;
             }
             ref Voxel voxel = ref Grid.At(cell);
-            if (voxel.type == VoxelType.None)
+            if (voxel.type == VoxelType.Empty)
             {
                 return;
             }
@@ -1110,7 +1110,7 @@ namespace SpaceVox.VoxelSystem
         {
             // Only a removal can cut the hull apart, so only a removal asks for a connectivity
             // pass.
-            if (voxel.type == VoxelType.None)
+            if (voxel.type == VoxelType.Empty)
             {
                 RemoveCollider(cell);
                 removedSinceCheck = true;
@@ -1351,7 +1351,7 @@ namespace SpaceVox.VoxelSystem
             {
                 foreach (VoxelTypeDef incoming in typeDefs)
                 {
-                    if (incoming.type == VoxelType.None)
+                    if (incoming.type == VoxelType.Empty)
                     {
                         continue;
                     }

@@ -1,0 +1,27 @@
+// Stand-in for UnityEngine.Application, written for this project.
+using System;
+using System.IO;
+
+namespace UnityEngine
+{
+    public static class Application
+    {
+        /// <summary>Environment variable that moves the data folder, so tests and copies of the game keep apart.</summary>
+        public const string DataPathVariable = "SPACEVOX_DATA";
+
+        public static string persistentDataPath
+        {
+            get
+            {
+                string path = Environment.GetEnvironmentVariable(DataPathVariable);
+                if (string.IsNullOrEmpty(path))
+                {
+                    path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData,
+                        Environment.SpecialFolderOption.Create), "SpaceVox");
+                }
+                Directory.CreateDirectory(path);
+                return path;
+            }
+        }
+    }
+}
