@@ -20,6 +20,8 @@ namespace UnityEngine
         public static Color grey => new Color(0.5f, 0.5f, 0.5f, 1f);
         public static Color magenta => new Color(1f, 0f, 1f, 1f);
 
+        public float maxColorComponent => Mathf.Max(Mathf.Max(r, g), b);
+
         public static Color Lerp(Color a, Color b, float t)
         {
             t = Mathf.Clamp01(t);

@@ -7,6 +7,9 @@ namespace UnityEngine
     {
         readonly List<Vector3> vertexList = new List<Vector3>();
         readonly List<Vector3> normalList = new List<Vector3>();
+        readonly List<Color> colorList = new List<Color>();
+        readonly List<Vector2> uvList = new List<Vector2>();
+        readonly List<Vector2> uv2List = new List<Vector2>();
         readonly List<List<int>> submeshes = new List<List<int>> { new List<int>() };
 
         public int vertexCount => vertexList.Count;
@@ -15,6 +18,32 @@ namespace UnityEngine
             get => vertexList.ToArray();
             set { vertexList.Clear(); vertexList.AddRange(value); }
         }
+
+        public Color[] colors
+        {
+            get => colorList.ToArray();
+            set { colorList.Clear(); colorList.AddRange(value); }
+        }
+
+        public Vector2[] uv
+        {
+            get => uvList.ToArray();
+            set { uvList.Clear(); uvList.AddRange(value); }
+        }
+
+        public Vector2[] uv2
+        {
+            get => uv2List.ToArray();
+            set { uv2List.Clear(); uv2List.AddRange(value); }
+        }
+
+        public int[] triangles
+        {
+            get => submeshes[0].ToArray();
+            set { submeshes[0].Clear(); submeshes[0].AddRange(value); }
+        }
+
+        public Bounds bounds { get; set; }
 
         public int subMeshCount
         {
@@ -30,13 +59,25 @@ namespace UnityEngine
         {
             vertexList.Clear();
             normalList.Clear();
+            colorList.Clear();
+            uvList.Clear();
+            uv2List.Clear();
             foreach (List<int> submesh in submeshes) submesh.Clear();
         }
 
-        public void SetVertices(List<Vector3> values) { vertexList.Clear(); vertexList.AddRange(values); }
-        public void SetNormals(List<Vector3> values) { normalList.Clear(); normalList.AddRange(values); }
+        public void SetVertices(IList<Vector3> values) { vertexList.Clear(); vertexList.AddRange(values); }
+        public void SetNormals(IList<Vector3> values) { normalList.Clear(); normalList.AddRange(values); }
+        public void SetColors(IList<Color> values) { colorList.Clear(); colorList.AddRange(values); }
+        public void SetUVs(int channel, IList<Vector2> values)
+        {
+            List<Vector2> target = channel == 1 ? uv2List : uvList;
+            target.Clear();
+            target.AddRange(values);
+        }
+        public void MarkDynamic() { }
+        public void RecalculateNormals() { }
 
-        public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds = true)
+        public void SetTriangles(IList<int> triangles, int submesh, bool calculateBounds = true)
         {
             submeshes[submesh].Clear();
             submeshes[submesh].AddRange(triangles);
@@ -44,6 +85,20 @@ namespace UnityEngine
 
         public int[] GetTriangles(int submesh) => submeshes[submesh].ToArray();
 
-        public void RecalculateBounds() { }
+        public void RecalculateBounds()
+        {
+            if (vertexList.Count == 0)
+            {
+                bounds = default;
+                return;
+            }
+            Vector3 min = vertexList[0], max = vertexList[0];
+            foreach (Vector3 v in vertexList)
+            {
+                min = new Vector3(Mathf.Min(min.x, v.x), Mathf.Min(min.y, v.y), Mathf.Min(min.z, v.z));
+                max = new Vector3(Mathf.Max(max.x, v.x), Mathf.Max(max.y, v.y), Mathf.Max(max.z, v.z));
+            }
+            bounds = new Bounds((min + max) * 0.5f, max - min);
+        }
     }
 }

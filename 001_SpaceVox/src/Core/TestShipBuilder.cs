@@ -23,7 +23,7 @@ namespace SpaceVox.Core
 
             for (int x = 1; x <= 5; x++)
                 for (int y = 0; y <= 4; y++)
-                    grid.Set(new Vector3Int(x, y, 0), VoxelType.Hull);
+                    grid.Set(new Vector3Int(x, y, 0), VoxelType.Shell);
 
             // These overwrite hull cells inside the 5x5 block, so each module is sealed in hull.
             // The core sits at the centre cell (3,2).

@@ -267,7 +267,7 @@ namespace SpaceVox.Dynamics
                 {
                     if (!hull.IsDestroyed)
                         hull.ApplyDamageInSphere(center, radius,
-                            blast.spec.damage, raiseEvents: true);
+                            blast.spec.damage, falloff: true);
                 }
                 else if (body.TryGetComponent(out VoxelChunk shard))
                 {

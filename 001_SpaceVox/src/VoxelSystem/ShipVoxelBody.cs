@@ -733,6 +733,77 @@ namespace SpaceVox.VoxelSystem
             return true;
         }
 
+        // How far from the cell a cube was caught in a graft may land, in cells.
+        private const int GraftReach = 2;
+
+        // The empty cell beside the hull nearest a caught cube where it may bolt on. The cell can
+        // lie outside the grid; Graft grows the grid to hold it. The scan order breaks ties, so the
+        // same catch always picks the same cell, which the network replay relies on.
+        public bool TryFindGraftCell(VoxelType type, Vector3 worldPosition, out Vector3Int cell)
+        {
+            cell = default;
+            if (Grid == null)
+            {
+                return false;
+            }
+            Vector3 caught = transform.InverseTransformPoint(worldPosition) / voxelSize + GridCenterCells;
+            caught.z = 0f;
+            Vector3Int near = Vector3Int.RoundToInt(caught);
+            bool found = false;
+            float best = float.MaxValue;
+            for (int dy = -GraftReach; dy <= GraftReach; dy++)
+            {
+                for (int dx = -GraftReach; dx <= GraftReach; dx++)
+                {
+                    Vector3Int candidate = new Vector3Int(near.x + dx, near.y + dy, 0);
+                    if (Grid.TypeAt(candidate) != VoxelType.Empty || !BesideHull(candidate) ||
+                        !CanGraftAt(type, candidate))
+                    {
+                        continue;
+                    }
+                    float distanceSqr = ((Vector3)candidate - caught).sqrMagnitude;
+                    if (distanceSqr < best)
+                    {
+                        best = distanceSqr;
+                        cell = candidate;
+                        found = true;
+                    }
+                }
+            }
+            return found;
+        }
+
+        // Bolts a scooped cube onto the hull next to where it was caught. False when no cell
+        // takes it.
+        public bool Graft(VoxelType type, Vector3 worldPosition, out Vector3Int cell)
+        {
+            if (!TryFindGraftCell(type, worldPosition, out cell))
+            {
+                return false;
+            }
+            if (!Grid.InBounds(cell))
+            {
+                Vector3Int padLow = new Vector3Int(Mathf.Max(0, -cell.x), Mathf.Max(0, -cell.y), 0);
+                Vector3Int padHigh = new Vector3Int(Mathf.Max(0, cell.x - (Grid.size.x - 1)),
+                                                    Mathf.Max(0, cell.y - (Grid.size.y - 1)), 0);
+                ExpandGrid(padLow, padHigh);
+                cell += padLow;
+            }
+            // A grafted thruster vents backwards, like every built one.
+            Grid.Set(cell, type, type == VoxelType.Thruster ? VoxelGrid.DefaultThrusterFacing : Vector3Int.zero);
+            GraftedCount++;
+            OnVoxelGrafted?.Invoke(cell, type);
+            return true;
+        }
+
+        private bool BesideHull(Vector3Int cell)
+        {
+            return Grid.TypeAt(cell + Vector3Int.right) != VoxelType.Empty ||
+                   Grid.TypeAt(cell + Vector3Int.left) != VoxelType.Empty ||
+                   Grid.TypeAt(cell + Vector3Int.up) != VoxelType.Empty ||
+                   Grid.TypeAt(cell + Vector3Int.down) != VoxelType.Empty;
+        }
+
         private void ExpandGrid(Vector3Int padLow, Vector3Int padHigh)
         {
             Vector3 cell0World = CellToWorld(Vector3Int.zero);
