@@ -6,6 +6,13 @@ namespace UnityEngine
 {
     public static class Application
     {
+        /// <summary>The build's version, as the start program carries it.</summary>
+        public static string version => System.Reflection.Assembly.GetEntryAssembly()?.GetName().Version?.ToString() ?? "1.0";
+
+        /// <summary>Ends the loop after this frame; the process exits with the code.</summary>
+        public static void Quit() => Quit(0);
+        public static void Quit(int exitCode) => Engine.RequestQuit(exitCode);
+
         /// <summary>Environment variable that moves the data folder, so tests and copies of the game keep apart.</summary>
         public const string DataPathVariable = "SPACEVOX_DATA";
 

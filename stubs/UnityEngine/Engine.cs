@@ -94,7 +94,9 @@ namespace UnityEngine
             StartPending();
             Broadcast("Update");
             Broadcast("LateUpdate");
+            GUI.BeginFrame();
             Broadcast("OnGUI");
+            GUI.EndFrame();
             ProcessDestroys();
             if (quitPending) FinishQuit();
         }

@@ -115,6 +115,20 @@ namespace UnityEngine
             return default;
         }
 
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false)
+        {
+            var found = new List<T>();
+            Collect(this, found, includeInactive);
+            return found.ToArray();
+        }
+
+        static void Collect<T>(GameObject go, List<T> found, bool includeInactive)
+        {
+            if (!includeInactive && !go.activeInHierarchy && !go.isPrefab) return;
+            found.AddRange(go.GetComponents<T>());
+            foreach (Transform child in go.transform.children) Collect(child.gameObject, found, includeInactive);
+        }
+
         public T GetComponentInParent<T>()
         {
             for (Transform t = transform; t != null; t = t.parent)
@@ -171,6 +185,7 @@ namespace UnityEngine
         public T[] GetComponents<T>() => gameObjectRef.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObjectRef.GetComponentInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => gameObjectRef.GetComponentInParent<T>();
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObjectRef.GetComponentsInChildren<T>(includeInactive);
     }
 
     public class Behaviour : Component

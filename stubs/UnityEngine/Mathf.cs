@@ -20,6 +20,12 @@ namespace UnityEngine
             return best;
         }
         public static float Min(float a, float b) => a < b ? a : b;
+        public static float Min(params float[] values)
+        {
+            float best = values[0];
+            for (int i = 1; i < values.Length; i++) best = Min(best, values[i]);
+            return best;
+        }
         public static int Min(int a, int b) => a < b ? a : b;
         public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
         public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;

@@ -251,18 +251,66 @@ namespace UnityEngine
 
     public class Texture : Object
     {
+        public virtual int width { get; protected set; }
+        public virtual int height { get; protected set; }
+        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
+        public TextureWrapMode wrapMode { get; set; }
     }
 
+    public enum FilterMode
+    {
+        Point,
+        Bilinear,
+        Trilinear,
+    }
+
+    public enum TextureWrapMode
+    {
+        Repeat,
+        Clamp,
+        Mirror,
+        MirrorOnce,
+    }
+
+    public enum TextureFormat
+    {
+        Alpha8 = 1,
+        RGB24 = 3,
+        RGBA32 = 4,
+    }
+
+    /// <summary>A holder of pixels: kept as given, drawn nowhere.</summary>
     public class Texture2D : Texture
     {
-        public Texture2D(int width, int height)
+        Color32[] pixels;
+
+        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
+
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             this.width = width;
             this.height = height;
+            pixels = new Color32[width * height];
         }
 
-        public int width { get; }
-        public int height { get; }
+        public static Texture2D whiteTexture { get; } = White();
+
+        static Texture2D White()
+        {
+            var white = new Texture2D(4, 4) { name = "UnityWhite" };
+            for (int i = 0; i < white.pixels.Length; i++) white.pixels[i] = new Color32(255, 255, 255, 255);
+            return white;
+        }
+
+        public Color32[] GetPixels32() => (Color32[])pixels.Clone();
+        public void SetPixels32(Color32[] colors) => pixels = (Color32[])colors.Clone();
+
+        public void SetPixels(Color[] colors)
+        {
+            for (int i = 0; i < colors.Length && i < pixels.Length; i++) pixels[i] = colors[i];
+        }
+
+        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
     }
 
     /// <summary>What a draw call is handed; the holder renderer keeps nothing of it.</summary>
@@ -301,6 +349,8 @@ namespace UnityEngine
         public static Camera main => FindFirstObjectByType<Camera>();
 
         public bool orthographic { get; set; } = true;
+        /// <summary>The part of the screen it draws into, in 0..1 screen units.</summary>
+        public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
         public float orthographicSize { get; set; } = 5f;
         public float aspect { get; set; } = 16f / 9f;
         public Color backgroundColor { get; set; } = Color.black;

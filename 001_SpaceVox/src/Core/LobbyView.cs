@@ -98,7 +98,7 @@ namespace SpaceVox.Core
             // The handoff happens at once in every case except one: a sparring round that is still
             // running on the main menu. Only then does the overlay wait for the host's choice. A
             // round that is already over, or any other screen, leads straight to the Shipyard.
-            if (!chooser.IsSparring || chooser.Screen != ChooserScreen.MainMenu
+            if (!chooser.IsSparring || chooser.Screen != ChooserScreen.Hidden
                 || match == null || match.State != MatchState.Running)
             {
                 EnterShipyardTogether();
@@ -271,7 +271,7 @@ namespace SpaceVox.Core
             }
             else if (keyboard.escapeKey.wasPressedThisFrame && session.State == SessionState.Hosting)
             {
-                session.Leave("ROOM CLOSED.", hostNotice: false);
+                session.Leave("ROOM CLOSED.", notify: false);
             }
         }
 
@@ -288,7 +288,7 @@ namespace SpaceVox.Core
             // The sparring overlay shows only for the host of the session who is sparring on the
             // main menu. A joining pilot never sees it, and neither does anyone in an AI match
             // started from the bottom bar.
-            bool spareOverlay = chooser.IsSparring && chooser.Screen == ChooserScreen.MainMenu
+            bool spareOverlay = chooser.IsSparring && chooser.Screen == ChooserScreen.Hidden
                 && session.IsHostSession;
             if (!onMenu && !spareOverlay)
             {
@@ -476,7 +476,7 @@ namespace SpaceVox.Core
             {
                 if (ui.BigButton(new Rect(x, y, width, actionH), "LEAVE", ui.badColor, true, "Leave this room and go back to the list."))
                 {
-                    session.Leave("LEFT THE ROOM.", hostNotice: false);
+                    session.Leave("LEFT THE ROOM.", notify: false);
                 }
 
                 // A connected pilot only gets LEAVE. Returning here hides the host, quick duel and
@@ -503,7 +503,7 @@ namespace SpaceVox.Core
                 if (ui.BigButton(new Rect(x, y, width, actionH), "CANCEL / LEAVE LOBBY", ui.badColor, true,
                     "Closes your room at once. Esc does the same."))
                 {
-                    session.Leave("ROOM CLOSED.", hostNotice: false);
+                    session.Leave("ROOM CLOSED.", notify: false);
                 }
 
                 return;
@@ -624,7 +624,7 @@ namespace SpaceVox.Core
             // whose host has gone offline to play the computer.
             if (session.State == SessionState.Hosting)
             {
-                session.Leave("ROOM CLOSED.", hostNotice: false);
+                session.Leave("ROOM CLOSED.", notify: false);
             }
 
             chooser.LobbyNotice = string.Empty;

@@ -75,8 +75,8 @@ namespace SpaceVox.Core
         /// state.</summary>
         public static MusicTrack TrackFor(MatchState state)
         {
-            // Any state other than ShipSelect, including ones added later, gets the battle track.
-            return state == MatchState.ShipSelect ? MusicTrack.Menu : MusicTrack.Battle;
+            // Any state other than Setup, including ones added later, gets the battle track.
+            return state == MatchState.Setup ? MusicTrack.Menu : MusicTrack.Battle;
         }
 
         /// <summary>
@@ -85,7 +85,7 @@ namespace SpaceVox.Core
         /// </summary>
         public static MusicTrack TrackFor(MatchState state, ChooserScreen screen)
         {
-            return state == MatchState.ShipSelect && screen == ChooserScreen.Title
+            return state == MatchState.Setup && screen == ChooserScreen.Title
                 ? MusicTrack.Intro
                 : TrackFor(state);
         }
@@ -158,7 +158,7 @@ namespace SpaceVox.Core
             // Without a match no subscription is made, and OnDestroy then has nothing to remove.
             if (match == null) return;
             chooser = Object.FindFirstObjectByType<ShipChooser>();
-            // The screen only changes the target during ShipSelect, but it is watched in every
+            // The screen only changes the target during Setup, but it is watched in every
             // state so the title and menu tracks swap the moment the screen changes.
             if (chooser != null) chooser.OnScreenChanged += Refresh;
             match.OnStateChanged += HandleStateChanged;

@@ -237,7 +237,7 @@ namespace SpaceVox.Core
 
             if (keyboard.escapeKey.wasPressedThisFrame)
             {
-                if (chooser.Screen == ChooserScreen.Match)
+                if (chooser.Screen == ChooserScreen.Hidden)
                 {
                     LobbyView lobby = GetComponent<LobbyView>();
                     // When unpaused, Esc is first offered to the lobby view. If the lobby consumes
@@ -320,7 +320,7 @@ namespace SpaceVox.Core
             {
                 DrawAssembly();
             }
-            else if (chooser.Screen == ChooserScreen.Match)
+            else if (chooser.Screen == ChooserScreen.Hidden)
             {
                 if (paused) { DrawPause(); } else { DrawMatchHint(); }
             }

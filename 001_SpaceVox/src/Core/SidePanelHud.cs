@@ -257,7 +257,7 @@ namespace SpaceVox.Core
             // Drawing only on Repaint skips the layout and input passes, which would otherwise
             // draw each rectangle again.
             if (match == null || Event.current.type != EventType.Repaint) return;
-            if (match.State == MatchState.Idle) return;
+            if (match.State == MatchState.Setup) return;
 
             EnsureStyles();
             float width = Screen.width * panelWidth;
@@ -472,38 +472,5 @@ namespace SpaceVox.Core
             };
             bannerStyle.normal.textColor = headingColor;
         }
-    }
-
-    /// <summary>
-    /// Everything the panel shows for one ship. A struct so the GUI pass can
-    /// read it without allocating.
-    /// </summary>
-    public struct ShipStatus
-    {
-        public bool alive;
-        public int crew;
-        public int crewStart;
-        public float integrity;
-        public float powerRatio;
-        public bool brownedOut;
-        public bool hasCore;
-        /// <summary>Fill of the ship's one shared energy pool, 0..1.</summary>
-        public float energy;
-        /// <summary>Usable size of the energy pool.</summary>
-        public float energyCapacity;
-        /// <summary>True while the pool cannot pay for the next volley.</summary>
-        public bool energyStarved;
-        /// <summary>This ship's own round wins, carried between rounds.</summary>
-        public int wins;
-        /// <summary>True while the ship has a special ability to spend.</summary>
-        public bool hasSpecial;
-        /// <summary>How far the one-shot special ability is charged, 0..1.</summary>
-        public float specialCharge;
-
-        /// <summary>True while the shield is held up.</summary>
-        public bool shieldUp;
-
-        /// <summary>0..1 charge toward the next shield burst.</summary>
-        public float shieldCharge;
     }
 }

@@ -317,11 +317,11 @@ namespace SpaceVox.Core
             // This shows "LOBBY" rather than LobbyLabel. Either way the button calls Skip, and
             // Skip leaves through the chooser.
             string button = chooser.HasLobby ? "LOBBY" : EntryLabel;
-            if (ui.Button(entry, button, primary: true, tooltip: "Enter, Space or Esc also work."))
+            if (ui.BigButton(entry, button, ui.accentColor, true, "Enter, Space or Esc also work."))
                 Skip();
 
             var quit = new Rect(width - unit * 25f, unit * 2f, unit * 22f, unit * 5f);
-            if (ui.Button(quit, "QUIT GAME", primary: true, tooltip: "Close StarVox. Alt+F4 also works."))
+            if (ui.BigButton(quit, "QUIT GAME", ui.accentColor, true, "Close StarVox. Alt+F4 also works."))
                 GameQuit.Request();
 
             // And the keyboard, in the quietest corner, where it says what the buttons already do.

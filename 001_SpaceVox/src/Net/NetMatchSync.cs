@@ -515,7 +515,7 @@ namespace SpaceVox.Net
             // out of step.
             Random.Range(0f, 360f);
             // Outside the setup screen the chooser launches. Otherwise the match starts directly.
-            if (chooser.Screen != ChooserScreen.Setup)
+            if (chooser.Screen != ChooserScreen.Hidden)
                 chooser.Launch();
             else
                 match.StartMatch();

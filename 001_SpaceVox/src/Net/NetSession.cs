@@ -177,7 +177,7 @@ namespace SpaceVox.Net
             catch (Exception exception)
             {
                 busy = false;
-                SetState(SessionState.Offline, "NO CONNECTION: " + Short(exception) + "  PLAY VS. AI WORKS OFFLINE.");
+                SetState(SessionState.Problem, "NO CONNECTION: " + Short(exception) + "  PLAY VS. AI WORKS OFFLINE.");
             }
         }
 

@@ -11,5 +11,7 @@ namespace SpaceVox.Net
         Hosting,
         Joining,
         Connected,
+        /// <summary>Sign-in failed; the lobby offers to try again.</summary>
+        Problem,
     }
 }

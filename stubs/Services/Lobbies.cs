@@ -1,0 +1,394 @@
+// Stand-in for Unity's Lobby service, written for this project: lobbies are JSON files in the
+// shared services folder, so every process on this machine finds the same rooms. A lobby that
+// misses its heartbeats goes stale and is removed, as the service does.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.Json;
+using System.Threading.Tasks;
+using Unity.Services.Authentication;
+using Unity.Services.Core;
+using Unity.Services.Lobbies.Models;
+
+namespace Unity.Services.Lobbies.Models
+{
+    public class DataObject
+    {
+        public enum VisibilityOptions
+        {
+            Public,
+            Member,
+            Private,
+        }
+
+        public DataObject(VisibilityOptions visibility, string value = default)
+        {
+            Visibility = visibility;
+            Value = value;
+        }
+
+        public VisibilityOptions Visibility { get; }
+        public string Value { get; }
+    }
+
+    public class PlayerDataObject
+    {
+        public enum VisibilityOptions
+        {
+            Public,
+            Member,
+            Private,
+        }
+
+        public PlayerDataObject(VisibilityOptions visibility, string value = default)
+        {
+            Visibility = visibility;
+            Value = value;
+        }
+
+        public VisibilityOptions Visibility { get; }
+        public string Value { get; }
+    }
+
+    public class Player
+    {
+        public Player(string id = default, object connectionInfo = default, Dictionary<string, PlayerDataObject> data = default,
+            string allocationId = default, DateTime joined = default, DateTime lastUpdated = default, object profile = default)
+        {
+            Id = id;
+            Data = data;
+            Joined = joined;
+        }
+
+        public string Id { get; }
+        public Dictionary<string, PlayerDataObject> Data { get; }
+        public DateTime Joined { get; }
+    }
+
+    public class Lobby
+    {
+        public string Id { get; internal set; }
+        public string Name { get; internal set; }
+        public int MaxPlayers { get; internal set; }
+        public int AvailableSlots => MaxPlayers - Players.Count;
+        public bool IsPrivate { get; internal set; }
+        public bool IsLocked { get; internal set; }
+        public string HostId { get; internal set; }
+        public List<Player> Players { get; internal set; } = new List<Player>();
+        public Dictionary<string, DataObject> Data { get; internal set; }
+        public DateTime Created { get; internal set; }
+        public DateTime LastUpdated { get; internal set; }
+    }
+
+    public class QueryResponse
+    {
+        public List<Lobby> Results { get; internal set; } = new List<Lobby>();
+    }
+
+    public class QueryFilter
+    {
+        public enum FieldOptions
+        {
+            AvailableSlots,
+            MaxPlayers,
+            Name,
+            Created,
+            LastUpdated,
+        }
+
+        public enum OpOptions
+        {
+            EQ,
+            NE,
+            LT,
+            LE,
+            GT,
+            GE,
+        }
+
+        public QueryFilter(FieldOptions field, string value, OpOptions op)
+        {
+            Field = field;
+            Value = value;
+            Op = op;
+        }
+
+        public FieldOptions Field { get; }
+        public string Value { get; }
+        public OpOptions Op { get; }
+
+        internal bool Accepts(Lobby lobby)
+        {
+            int compared = Field switch
+            {
+                FieldOptions.AvailableSlots => lobby.AvailableSlots.CompareTo(int.Parse(Value)),
+                FieldOptions.MaxPlayers => lobby.MaxPlayers.CompareTo(int.Parse(Value)),
+                FieldOptions.Name => string.CompareOrdinal(lobby.Name, Value),
+                FieldOptions.Created => lobby.Created.CompareTo(DateTime.Parse(Value)),
+                _ => lobby.LastUpdated.CompareTo(DateTime.Parse(Value)),
+            };
+            return Op switch
+            {
+                OpOptions.EQ => compared == 0,
+                OpOptions.NE => compared != 0,
+                OpOptions.LT => compared < 0,
+                OpOptions.LE => compared <= 0,
+                OpOptions.GT => compared > 0,
+                _ => compared >= 0,
+            };
+        }
+    }
+
+    public class QueryOrder
+    {
+        public enum FieldOptions
+        {
+            Name,
+            MaxPlayers,
+            AvailableSlots,
+            Created,
+            LastUpdated,
+        }
+
+        public QueryOrder(bool asc, FieldOptions field)
+        {
+            Asc = asc;
+            Field = field;
+        }
+
+        public bool Asc { get; }
+        public FieldOptions Field { get; }
+
+        internal IComparable Key(Lobby lobby) => Field switch
+        {
+            FieldOptions.Name => lobby.Name,
+            FieldOptions.MaxPlayers => lobby.MaxPlayers,
+            FieldOptions.AvailableSlots => lobby.AvailableSlots,
+            FieldOptions.Created => lobby.Created,
+            _ => lobby.LastUpdated,
+        };
+    }
+}
+
+namespace Unity.Services.Lobbies
+{
+    public class CreateLobbyOptions
+    {
+        public bool? IsPrivate { get; set; }
+        public Player Player { get; set; }
+        public Dictionary<string, DataObject> Data { get; set; }
+    }
+
+    public class JoinLobbyByIdOptions
+    {
+        public Player Player { get; set; }
+    }
+
+    public class QueryLobbiesOptions
+    {
+        public int Count { get; set; } = 10;
+        public List<QueryFilter> Filters { get; set; }
+        public List<QueryOrder> Order { get; set; }
+    }
+
+    public class LobbyServiceException : Exception
+    {
+        public LobbyServiceException(string message) : base(message) { }
+    }
+
+    public interface ILobbyService
+    {
+        Task<Lobby> CreateLobbyAsync(string lobbyName, int maxPlayers, CreateLobbyOptions options = default);
+        Task<QueryResponse> QueryLobbiesAsync(QueryLobbiesOptions options = default);
+        Task<Lobby> JoinLobbyByIdAsync(string lobbyId, JoinLobbyByIdOptions options = default);
+        Task SendHeartbeatPingAsync(string lobbyId);
+        Task DeleteLobbyAsync(string lobbyId);
+        Task RemovePlayerAsync(string lobbyId, string playerId);
+    }
+
+    public static class LobbyService
+    {
+        public static ILobbyService Instance { get; } = new FileLobbies();
+    }
+
+    /// <summary>The lobbies as files, one a lobby, edited only while held.</summary>
+    internal sealed class FileLobbies : ILobbyService
+    {
+        /// <summary>A lobby not heard from for this long is gone.</summary>
+        public static readonly TimeSpan StaleAfter = TimeSpan.FromSeconds(30);
+
+        static readonly JsonSerializerOptions Json = new JsonSerializerOptions { IncludeFields = true };
+
+        sealed class Record
+        {
+            public string Id, Name, HostId;
+            public int MaxPlayers;
+            public bool IsPrivate, IsLocked;
+            public DateTime Created, LastUpdated;
+            public List<(string id, Dictionary<string, (int visibility, string value)> data)> Players = new();
+            public Dictionary<string, (int visibility, string value)> Data = new();
+        }
+
+        static string Folder => ServiceFolder.Sub("lobbies");
+        static string FileFor(string id) => Path.Combine(Folder, id + ".json");
+
+        static string Me => AuthenticationService.Instance.IsSignedIn
+            ? AuthenticationService.Instance.PlayerId
+            : throw new LobbyServiceException("not signed in");
+
+        public Task<Lobby> CreateLobbyAsync(string lobbyName, int maxPlayers, CreateLobbyOptions options = default)
+        {
+            return Run(() =>
+            {
+                var record = new Record
+                {
+                    Id = Guid.NewGuid().ToString("N").Substring(0, 12),
+                    Name = lobbyName,
+                    HostId = Me,
+                    MaxPlayers = maxPlayers,
+                    IsPrivate = options?.IsPrivate ?? false,
+                    Created = DateTime.UtcNow,
+                    LastUpdated = DateTime.UtcNow,
+                };
+                record.Players.Add(PlayerRecord(options?.Player));
+                if (options?.Data != null)
+                    foreach (var pair in options.Data) record.Data[pair.Key] = ((int)pair.Value.Visibility, pair.Value.Value);
+                File.WriteAllText(FileFor(record.Id), JsonSerializer.Serialize(record, Json));
+                return ToLobby(record, true);
+            });
+        }
+
+        public Task<QueryResponse> QueryLobbiesAsync(QueryLobbiesOptions options = default)
+        {
+            return Run(() =>
+            {
+                var found = new List<Lobby>();
+                foreach (string file in Directory.GetFiles(Folder, "*.json"))
+                {
+                    Record record = Read(file);
+                    if (record == null) continue;
+                    if (DateTime.UtcNow - record.LastUpdated > StaleAfter)
+                    {
+                        File.Delete(file);
+                        continue;
+                    }
+                    if (record.IsPrivate) continue;
+                    Lobby lobby = ToLobby(record, record.Players.Any(p => p.id == Me));
+                    if (options?.Filters == null || options.Filters.All(f => f.Accepts(lobby))) found.Add(lobby);
+                }
+                IEnumerable<Lobby> ordered = found;
+                if (options?.Order != null)
+                {
+                    foreach (QueryOrder order in Enumerable.Reverse(options.Order))
+                        ordered = order.Asc ? ordered.OrderBy(order.Key) : ordered.OrderByDescending(order.Key);
+                }
+                return new QueryResponse { Results = ordered.Take(options?.Count ?? 10).ToList() };
+            });
+        }
+
+        public Task<Lobby> JoinLobbyByIdAsync(string lobbyId, JoinLobbyByIdOptions options = default)
+        {
+            return Run(() => Edit(lobbyId, record =>
+            {
+                if (record.IsLocked) throw new LobbyServiceException("the lobby is locked");
+                if (record.Players.All(p => p.id != Me))
+                {
+                    if (record.Players.Count >= record.MaxPlayers) throw new LobbyServiceException("the lobby is full");
+                    record.Players.Add(PlayerRecord(options?.Player));
+                }
+                record.LastUpdated = DateTime.UtcNow;
+                return ToLobby(record, true);
+            }));
+        }
+
+        public Task SendHeartbeatPingAsync(string lobbyId)
+            => Run(() => Edit(lobbyId, record =>
+            {
+                record.LastUpdated = DateTime.UtcNow;
+                return true;
+            }));
+
+        public Task DeleteLobbyAsync(string lobbyId)
+        {
+            return Run(() =>
+            {
+                string file = FileFor(lobbyId);
+                if (!File.Exists(file)) throw new LobbyServiceException("lobby not found");
+                if (Read(file)?.HostId != Me) throw new LobbyServiceException("only the host deletes a lobby");
+                File.Delete(file);
+                return true;
+            });
+        }
+
+        public Task RemovePlayerAsync(string lobbyId, string playerId)
+            => Run(() => Edit(lobbyId, record =>
+            {
+                record.Players.RemoveAll(p => p.id == playerId);
+                record.LastUpdated = DateTime.UtcNow;
+                return true;
+            }));
+
+        static (string, Dictionary<string, (int, string)>) PlayerRecord(Player player)
+        {
+            var data = new Dictionary<string, (int, string)>();
+            if (player?.Data != null)
+                foreach (var pair in player.Data) data[pair.Key] = ((int)pair.Value.Visibility, pair.Value.Value);
+            return (Me, data);
+        }
+
+        /// <summary>Member data is shown to the lobby's own players only.</summary>
+        static Lobby ToLobby(Record record, bool member)
+        {
+            var data = new Dictionary<string, DataObject>();
+            foreach (var pair in record.Data)
+            {
+                var visibility = (DataObject.VisibilityOptions)pair.Value.visibility;
+                if (visibility == DataObject.VisibilityOptions.Public || (member && visibility == DataObject.VisibilityOptions.Member))
+                    data[pair.Key] = new DataObject(visibility, pair.Value.value);
+            }
+            return new Lobby
+            {
+                Id = record.Id,
+                Name = record.Name,
+                HostId = record.HostId,
+                MaxPlayers = record.MaxPlayers,
+                IsPrivate = record.IsPrivate,
+                IsLocked = record.IsLocked,
+                Created = record.Created,
+                LastUpdated = record.LastUpdated,
+                Data = data,
+                Players = record.Players.Select(p => new Player(p.id, null, p.data.ToDictionary(
+                    d => d.Key, d => new PlayerDataObject((PlayerDataObject.VisibilityOptions)d.Value.visibility, d.Value.value)))).ToList(),
+            };
+        }
+
+        static Record Read(string file)
+        {
+            try { return JsonSerializer.Deserialize<Record>(File.ReadAllText(file), Json); }
+            catch (Exception) { return null; }
+        }
+
+        static T Edit<T>(string lobbyId, Func<Record, T> change)
+        {
+            string file = FileFor(lobbyId);
+            if (!File.Exists(file)) throw new LobbyServiceException("lobby not found");
+            return ServiceFolder.Locked(file, stream =>
+            {
+                Record record;
+                using (var reader = new StreamReader(stream, leaveOpen: true)) record = JsonSerializer.Deserialize<Record>(reader.ReadToEnd(), Json);
+                if (record == null) throw new LobbyServiceException("lobby not found");
+                T result = change(record);
+                stream.SetLength(0);
+                using (var writer = new StreamWriter(stream, leaveOpen: true)) writer.Write(JsonSerializer.Serialize(record, Json));
+                return result;
+            });
+        }
+
+        static Task<T> Run<T>(Func<T> call)
+        {
+            try { return Task.FromResult(call()); }
+            catch (Exception e) { return Task.FromException<T>(e); }
+        }
+    }
+}
