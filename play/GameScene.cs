@@ -12,8 +12,42 @@ namespace SpaceVox.Play
     /// </summary>
     public static class GameScene
     {
-        /// <summary>Starts a fresh scene holding the arena: planet, pools, effects, camera, audio and the match.</summary>
-        public static MatchManager Build()
+        /// <summary>
+        /// Starts a fresh scene as the game's scene holds it: the arena (planet, pools, effects,
+        /// camera, starfield, the match and its ship prefab) and the UI root with its screens,
+        /// HUD and audio.
+        /// </summary>
+        public static ShipChooser Build()
+        {
+            MatchManager match = BuildArena();
+
+            var starfield = new GameObject("Starfield");
+            starfield.AddComponent<StarfieldBackground>();
+
+            var ui = new GameObject("UI");
+            var chooser = ui.AddComponent<ShipChooser>();
+            ui.AddComponent<ShipChooserView>();
+            ui.AddComponent<TitleSplashView>();
+            ui.AddComponent<LobbyView>();
+            ui.AddComponent<UiAudio>();
+            ui.AddComponent<SidePanelHud>();
+            for (int player = 0; player < match.PlayerCount; player++)
+            {
+                var portrait = new GameObject("Portrait P" + (player + 1));
+                portrait.transform.SetParent(ui.transform, false);
+                SetField(portrait.AddComponent<PilotPortraitController>(), "player", player);
+            }
+            ui.AddComponent<GameAudio>();
+            var music = ui.AddComponent<MusicManager>();
+            // The music is art the project does not have: silent placeholder loops stand in.
+            SetField(music, "menuClip", Placeholder("Menu"));
+            SetField(music, "battleClip", Placeholder("Battle"));
+            SetField(music, "introClip", Placeholder("Intro"));
+            return chooser;
+        }
+
+        /// <summary>Starts a fresh scene holding the arena only: planet, pools, effects, camera, audio and the match.</summary>
+        public static MatchManager BuildArena()
         {
             Engine.StartScene();
 
@@ -26,11 +60,10 @@ namespace SpaceVox.Play
             new GameObject("DebrisPool").AddComponent<DebrisPool>();
             new GameObject("CombatVfx").AddComponent<CombatVfx>();
 
-            var camera = new GameObject("Main Camera");
+            var camera = new GameObject("Main Camera") { tag = "MainCamera" };
             camera.AddComponent<Camera>();
+            camera.AddComponent<ArenaCamera>();
             camera.AddComponent<WrapGhostRenderer>();
-
-            new GameObject("GameAudio").AddComponent<GameAudio>();
 
             var match = new GameObject("MatchManager");
             SetField(match.AddComponent<MatchManager>(), "startOnPlay", false);
@@ -61,6 +94,8 @@ namespace SpaceVox.Play
                 return ship;
             });
         }
+
+        static AudioClip Placeholder(string name) => AudioClip.Create(name, 44100, 1, 44100, false);
 
         /// <summary>Sets a serialized field, as the scene file would.</summary>
         public static void SetField(object target, string field, object value)

@@ -14,12 +14,12 @@ namespace UnityEngine
 
         static float frameTime;
 
+        /// <summary>A new scene's clocks start at zero; the frame count runs on, as input state is stamped with it.</summary>
         internal static void Reset()
         {
             time = deltaTime = fixedTime = unscaledTime = unscaledDeltaTime = frameTime = 0f;
             fixedDeltaTime = 0.02f;
             timeScale = 1f;
-            frameCount = 0;
         }
 
         internal static void BeginFrame(float realDelta)

@@ -15,7 +15,7 @@ namespace SpaceVox.Tests.Duel
         public static MatchManager StartRound(ShipBlueprint first = null, ShipBlueprint second = null,
             bool firstAi = false, bool secondAi = false, int seed = 7, bool ufo = false)
         {
-            MatchManager match = GameScene.Build();
+            MatchManager match = GameScene.BuildArena();
             UnityEngine.Random.InitState(seed);
             match.UfoEnabled = ufo;
             match.SetLoadout(0, first ?? ShipPresets.Lance());

@@ -115,7 +115,7 @@ namespace SpaceVox.Tests.Duel
         {
             foreach (AiDifficulty level in new[] { AiDifficulty.Easy, AiDifficulty.Normal, AiDifficulty.Hard })
             {
-                MatchManager match = SpaceVox.Play.GameScene.Build();
+                MatchManager match = SpaceVox.Play.GameScene.BuildArena();
                 UnityEngine.Random.InitState(11);
                 match.UfoEnabled = false;
                 match.AiDifficulty = level;
@@ -171,7 +171,7 @@ namespace SpaceVox.Tests.Duel
         [Fact]
         public void RoundsFollowOneAnotherUntilTheSetSettles()
         {
-            MatchManager match = SpaceVox.Play.GameScene.Build();
+            MatchManager match = SpaceVox.Play.GameScene.BuildArena();
             UnityEngine.Random.InitState(5);
             match.UfoEnabled = false;
             match.Progression.SetTier(StartTier.Tier1);

@@ -24,7 +24,7 @@ namespace SpaceVox.Tests.Duel
 
         static MatchManager GameScene()
         {
-            MatchManager match = SpaceVox.Play.GameScene.Build();
+            MatchManager match = SpaceVox.Play.GameScene.BuildArena();
             UnityEngine.Random.InitState(3);
             match.UfoEnabled = false;
             match.SetLoadout(0, ShipPresets.Lance());
