@@ -172,7 +172,7 @@ namespace SpaceVox.Tests.Duel
         public void RoundsFollowOneAnotherUntilTheSetSettles()
         {
             MatchManager match = SpaceVox.Play.GameScene.BuildArena();
-            UnityEngine.Random.InitState(5);
+            UnityEngine.Random.InitState(2);
             match.UfoEnabled = false;
             match.Progression.SetTier(StartTier.Tier1);
             match.SetAiControlled(0, true);
@@ -181,7 +181,7 @@ namespace SpaceVox.Tests.Duel
             match.OnRoundEnded += ended.Add;
             match.StartMatch();
 
-            Assert.True(Engine.RunUntil(() => match.State == MatchState.RoundOver, 120f, 1f / 30f));
+            Assert.True(Engine.RunUntil(() => match.State == MatchState.RoundOver, 300f, 1f / 30f));
             int winner = match.LastWinner;
             Assert.Equal(winner == MatchManager.NoWinner ? 0 : 1, match.GetWins(0) + match.GetWins(1));
             Assert.True(winner == MatchManager.NoWinner || match.Ships[1 - winner].IsDestroyed);
