@@ -24,7 +24,9 @@ namespace SpaceVox.Play
             var starfield = new GameObject("Starfield");
             starfield.AddComponent<StarfieldBackground>();
 
+            // Built inactive and woken once its fields are set, as a loaded scene wakes.
             var ui = new GameObject("UI");
+            ui.SetActive(false);
             var chooser = ui.AddComponent<ShipChooser>();
             ui.AddComponent<ShipChooserView>();
             ui.AddComponent<TitleSplashView>();
@@ -43,6 +45,7 @@ namespace SpaceVox.Play
             SetField(music, "menuClip", Placeholder("Menu"));
             SetField(music, "battleClip", Placeholder("Battle"));
             SetField(music, "introClip", Placeholder("Intro"));
+            ui.SetActive(true);
             return chooser;
         }
 

@@ -39,6 +39,14 @@ namespace Unity.Services.Core
         public static ServicesInitializationState State { get; private set; }
         internal static string Profile { get; private set; } = "default";
 
+        /// <summary>Entering play starts the services afresh, as a new process would.</summary>
+        [UnityEngine.RuntimeInitializeOnLoadMethod(UnityEngine.RuntimeInitializeLoadType.SubsystemRegistration)]
+        static void ResetStatics()
+        {
+            State = ServicesInitializationState.Uninitialized;
+            Profile = "default";
+        }
+
         public static Task InitializeAsync(InitializationOptions options = null)
         {
             Profile = options?.Profile ?? "default";
@@ -101,7 +109,10 @@ namespace Unity.Services.Authentication
 
     public static class AuthenticationService
     {
-        public static IAuthenticationService Instance { get; } = new AnonymousSignIn();
+        public static IAuthenticationService Instance { get; private set; } = new AnonymousSignIn();
+
+        [UnityEngine.RuntimeInitializeOnLoadMethod(UnityEngine.RuntimeInitializeLoadType.SubsystemRegistration)]
+        static void ResetStatics() => Instance = new AnonymousSignIn();
 
         sealed class AnonymousSignIn : IAuthenticationService
         {

@@ -357,7 +357,8 @@ namespace UnityEngine
                 Assembly assembly = pending.Dequeue();
                 if (!seen.Add(assembly.FullName)) continue;
                 AssemblyName[] references = assembly.GetReferencedAssemblies();
-                if (!references.Any(a => a.Name == stubs)) continue;
+                // The game's assemblies, and the stand-ins themselves: entering play resets every static.
+                if (assembly != typeof(Engine).Assembly && !references.Any(a => a.Name == stubs)) continue;
                 foreach (AssemblyName reference in references)
                 {
                     try { pending.Enqueue(Assembly.Load(reference)); }

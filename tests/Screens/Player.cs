@@ -46,6 +46,8 @@ namespace SpaceVox.Tests.Screens
 
         public bool Shows(string text) => GUI.LastFrame.Any(l => l.text.Contains(text));
 
+        public string[] Labels() => GUI.LastFrame.Select(l => l.text).ToArray();
+
         /// <summary>Clicks the centre of the nth label that reads exactly so.</summary>
         public void Click(string label, int nth = 0)
         {
