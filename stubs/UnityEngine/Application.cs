@@ -6,8 +6,15 @@ namespace UnityEngine
 {
     public static class Application
     {
-        /// <summary>The build's version, as the start program carries it.</summary>
-        public static string version => System.Reflection.Assembly.GetEntryAssembly()?.GetName().Version?.ToString() ?? "1.0";
+        /// <summary>The game's version, a project setting shipped beside it (ProjectSettings/Version.txt).</summary>
+        public static string version
+        {
+            get
+            {
+                string path = Path.Combine(AppContext.BaseDirectory, "ProjectSettings", "Version.txt");
+                return File.Exists(path) ? File.ReadAllText(path).Trim() : string.Empty;
+            }
+        }
 
         /// <summary>Ends the loop after this frame; the process exits with the code.</summary>
         public static void Quit() => Quit(0);

@@ -51,6 +51,8 @@ namespace SpaceVox.Tests.Screens
         /// <summary>Clicks the centre of the nth label that reads exactly so.</summary>
         public void Click(string label, int nth = 0)
         {
+            // A screen that has just changed swallows presses for a frame or two.
+            Wait(Frame * 2);
             DrawnLabel[] found = GUI.LastFrame.Where(l => l.text == label).OrderBy(l => l.rect.y).ThenBy(l => l.rect.x).ToArray();
             if (found.Length <= nth) throw new InvalidOperationException($"no '{label}' on screen:\n{Screen}");
             ClickAt(found[nth].rect.center);
