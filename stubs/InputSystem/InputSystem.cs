@@ -12,11 +12,9 @@ namespace UnityEngine.InputSystem.Controls
     {
         bool down;
         int pressedFrame = -1;
-        int releasedFrame = -1;
 
         public bool isPressed => down;
         public bool wasPressedThisFrame => pressedFrame == Time.frameCount;
-        public bool wasReleasedThisFrame => releasedFrame == Time.frameCount;
 
         /// <summary>Host side: the state the next frame sees.</summary>
         internal void Set(bool value)
@@ -24,7 +22,6 @@ namespace UnityEngine.InputSystem.Controls
             if (value == down) return;
             down = value;
             if (value) pressedFrame = Time.frameCount + 1;
-            else releasedFrame = Time.frameCount + 1;
         }
     }
 

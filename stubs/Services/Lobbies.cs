@@ -58,12 +58,10 @@ namespace Unity.Services.Lobbies.Models
         {
             Id = id;
             Data = data;
-            Joined = joined;
         }
 
         public string Id { get; }
         public Dictionary<string, PlayerDataObject> Data { get; }
-        public DateTime Joined { get; }
     }
 
     public class Lobby
@@ -74,7 +72,6 @@ namespace Unity.Services.Lobbies.Models
         public int AvailableSlots => MaxPlayers - Players.Count;
         public bool IsPrivate { get; internal set; }
         public bool IsLocked { get; internal set; }
-        public string HostId { get; internal set; }
         public List<Player> Players { get; internal set; } = new List<Player>();
         public Dictionary<string, DataObject> Data { get; internal set; }
         public DateTime Created { get; internal set; }
@@ -351,7 +348,6 @@ namespace Unity.Services.Lobbies
             {
                 Id = record.Id,
                 Name = record.Name,
-                HostId = record.HostId,
                 MaxPlayers = record.MaxPlayers,
                 IsPrivate = record.IsPrivate,
                 IsLocked = record.IsLocked,

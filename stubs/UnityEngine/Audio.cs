@@ -36,12 +36,6 @@ namespace UnityEngine
             return true;
         }
 
-        public bool GetData(float[] destination, int offsetSamples)
-        {
-            System.Array.Copy(data, offsetSamples * channels, destination, 0, System.Math.Min(destination.Length, data.Length - offsetSamples * channels));
-            return true;
-        }
-
         public bool LoadAudioData()
         {
             loadState = AudioDataLoadState.Loaded;

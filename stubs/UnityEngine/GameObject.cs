@@ -170,7 +170,6 @@ namespace UnityEngine
 
         public GameObject gameObject => gameObjectRef;
         public Transform transform => gameObjectRef.transform;
-        public string tag => gameObjectRef.tag;
 
         internal override string GetName() => gameObjectRef != null ? gameObjectRef.name : base.GetName();
         internal override void SetName(string value)

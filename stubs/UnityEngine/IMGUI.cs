@@ -22,8 +22,6 @@ namespace UnityEngine
             this.height = height;
         }
 
-        public float xMin => x;
-        public float yMin => y;
         public float xMax => x + width;
         public float yMax => y + height;
         public Vector2 center => new Vector2(x + width * 0.5f, y + height * 0.5f);

@@ -10,8 +10,6 @@ namespace UnityEngine
 
         float this[int row, int column] => m[row * 4 + column];
 
-        public static Matrix4x4 identity => new Matrix4x4(new float[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 });
-
         public static Matrix4x4 Translate(Vector3 v)
             => new Matrix4x4(new float[] { 1, 0, 0, v.x, 0, 1, 0, v.y, 0, 0, 1, v.z, 0, 0, 0, 1 });
 
@@ -22,11 +20,6 @@ namespace UnityEngine
             Vector3 z = rotation * new Vector3(0f, 0f, scale.z);
             return new Matrix4x4(new[] { x.x, y.x, z.x, position.x, x.y, y.y, z.y, position.y, x.z, y.z, z.z, position.z, 0f, 0f, 0f, 1f });
         }
-
-        public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(
-            this[0, 0] * p.x + this[0, 1] * p.y + this[0, 2] * p.z + this[0, 3],
-            this[1, 0] * p.x + this[1, 1] * p.y + this[1, 2] * p.z + this[1, 3],
-            this[2, 0] * p.x + this[2, 1] * p.y + this[2, 2] * p.z + this[2, 3]);
 
         public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
         {

@@ -83,8 +83,6 @@ namespace UnityEngine
             submeshes[submesh].AddRange(triangles);
         }
 
-        public int[] GetTriangles(int submesh) => submeshes[submesh].ToArray();
-
         public void RecalculateBounds()
         {
             if (vertexList.Count == 0)

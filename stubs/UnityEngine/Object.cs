@@ -60,9 +60,6 @@ namespace UnityEngine
         public static T FindFirstObjectByType<T>() where T : Object
             => Engine.SceneComponents().OfType<T>().FirstOrDefault();
 
-        public static T[] FindObjectsByType<T>(FindObjectsSortMode mode) where T : Object
-            => Engine.SceneComponents().OfType<T>().ToArray();
-
         static bool IsAlive(Object o) => !ReferenceEquals(o, null) && !o.destroyed;
 
         public static bool operator ==(Object a, Object b)
@@ -94,11 +91,6 @@ namespace UnityEngine
         HideAndDontSave = 61,
     }
 
-    public enum FindObjectsSortMode
-    {
-        None,
-        InstanceID,
-    }
 }
 
 namespace UnityEngine

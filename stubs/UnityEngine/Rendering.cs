@@ -85,13 +85,11 @@ namespace UnityEngine
         {
             shader = source.shader;
             name = source.name;
-            renderQueue = source.renderQueue;
             properties.CopyFrom(source.properties);
             keywords.UnionWith(source.keywords);
         }
 
         public Shader shader { get; set; }
-        public int renderQueue { get; set; } = 2000;
         public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; }
 
         /// <summary>The main colour: _BaseColor in the render pipeline, _Color in the built-in one.</summary>
@@ -116,7 +114,6 @@ namespace UnityEngine
         public void SetFloat(int nameID, float value) => properties.SetFloat(nameID, value);
         public void SetFloat(string propertyName, float value) => properties.SetFloat(propertyName, value);
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
     public class MaterialPropertyBlock : PropertyHolder
@@ -237,9 +234,6 @@ namespace UnityEngine
 
         public Vector3 center { get; set; }
         public Vector3 extents { get; set; }
-        public Vector3 size => extents * 2f;
-        public Vector3 min => center - extents;
-        public Vector3 max => center + extents;
     }
 
     public struct Vector4

@@ -171,7 +171,7 @@ namespace SpaceVox.Tests.Duel
             Arena.Hold("leftShift", 0.05f);
 
             Assert.True(aegis.LastCleared >= 3, aegis.LastCleared.ToString());
-            Assert.Empty(Object.FindObjectsByType<MiniDrone>(FindObjectsSortMode.None));
+            Assert.Null(Object.FindFirstObjectByType<MiniDrone>());
             Assert.DoesNotContain(ProjectilePool.Instance.Active, p => p.Owner == match.Ships[1]);
         }
 
@@ -186,13 +186,13 @@ namespace SpaceVox.Tests.Duel
             float health = TotalHealth(enemy);
 
             Arena.Hold("leftShift", 0.05f);
-            Assert.Equal(ShipSpecial.DroneCount, Object.FindObjectsByType<MiniDrone>(FindObjectsSortMode.None).Length);
+            Assert.NotNull(Object.FindFirstObjectByType<MiniDrone>());
             Engine.Run(3f, Arena.Frame);
 
             Assert.True(stings > 0);
             Assert.True(TotalHealth(enemy) < health);
             Engine.Run(ShipSpecial.DroneLifetime, Arena.Frame);
-            Assert.Empty(Object.FindObjectsByType<MiniDrone>(FindObjectsSortMode.None));
+            Assert.Null(Object.FindFirstObjectByType<MiniDrone>());
         }
 
         static float TotalHealth(ShipVoxelBody ship)

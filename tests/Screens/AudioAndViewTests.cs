@@ -8,18 +8,6 @@ namespace SpaceVox.Tests.Screens
 {
     public class AudioAndViewTests
     {
-        static Player InDuel(ShipArmament first)
-        {
-            Player player = Player.Start();
-            player.Press("escape");
-            player.Click("NORMAL");
-            player.Click("HUMAN", 1);
-            player.Chooser.SetArmament(0, first);
-            player.Click("LAUNCH DUEL");
-            player.Match.UfoEnabled = false;
-            return player;
-        }
-
         [Fact]
         public void TheGameSoundsItsCues()
         {
@@ -86,7 +74,7 @@ namespace SpaceVox.Tests.Screens
         [Fact]
         public void TheCameraFramesBothShipsAndTheBackdropFollows()
         {
-            Player player = InDuel(ShipArmament.Plain);
+            Player player = Player.InDuel();
             ShipVoxelBody first = player.Match.Ships[0], second = player.Match.Ships[1];
             Camera camera = Camera.main;
             StarfieldBackground stars = Object.FindFirstObjectByType<StarfieldBackground>();

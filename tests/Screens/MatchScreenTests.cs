@@ -9,30 +9,14 @@ namespace SpaceVox.Tests.Screens
 {
     public class MatchScreenTests
     {
-        /// <summary>Two human pilots launched from the shipyard, the ships set at rest facing each other.</summary>
-        static Player InDuel(bool place = true)
+        /// <summary>A duel of two human pilots, the ships set at rest facing each other.</summary>
+        static Player InDuel()
         {
-            Player player = Player.Start();
-            player.Press("escape");
-            player.Click("NORMAL");
-            player.Click("HUMAN", 1);
-            player.Click("LAUNCH DUEL");
-            player.Wait(0.1f);
+            Player player = Player.InDuel();
             Assert.Equal(MatchState.Running, player.Match.State);
-            player.Match.UfoEnabled = false;
-            if (place)
-            {
-                Place(player.Match.Ships[0], new Vector2(-30f, 10f), 0f);
-                Place(player.Match.Ships[1], new Vector2(-30f, 24f), 180f);
-            }
+            Duel.Arena.Place(player.Match.Ships[0], new Vector2(-30f, 10f), 0f);
+            Duel.Arena.Place(player.Match.Ships[1], new Vector2(-30f, 24f), 180f);
             return player;
-        }
-
-        static void Place(ShipVoxelBody ship, Vector2 position, float degrees)
-        {
-            ship.transform.SetPositionAndRotation(position, Quaternion.Euler(0f, 0f, degrees));
-            ship.Body.linearVelocity = Vector3.zero;
-            ship.Body.angularVelocity = Vector3.zero;
         }
 
         static void HoldFor(Player player, string key, float seconds)
@@ -117,8 +101,8 @@ namespace SpaceVox.Tests.Screens
             Assert.True(player.Shows("DESTROYED"));
 
             player.Wait(player.Match.ResetDelay + 0.2f);
-            Place(player.Match.Ships[0], new Vector2(-30f, 10f), 0f);
-            Place(player.Match.Ships[1], new Vector2(30f, -10f), 0f);
+            Duel.Arena.Place(player.Match.Ships[0], new Vector2(-30f, 10f), 0f);
+            Duel.Arena.Place(player.Match.Ships[1], new Vector2(30f, -10f), 0f);
             player.Match.Ships[0].Kill();
             player.Match.Ships[1].Kill();
             player.Wait(0.1f);

@@ -29,6 +29,20 @@ namespace SpaceVox.Tests.Screens
             return player;
         }
 
+        /// <summary>From the title through the lobby's NORMAL and the shipyard into a duel of two human pilots, no saucer.</summary>
+        public static Player InDuel(SpaceVox.VoxelSystem.ShipArmament? first = null)
+        {
+            Player player = Start();
+            player.Press("escape");
+            player.Click("NORMAL");
+            player.Click("HUMAN", 1);
+            if (first.HasValue) player.Chooser.SetArmament(0, first.Value);
+            player.Click("LAUNCH DUEL");
+            player.Match.UfoEnabled = false;
+            player.Wait(0.1f);
+            return player;
+        }
+
         /// <summary>One command, then the frame it applies to.</summary>
         public string Do(string command)
         {
