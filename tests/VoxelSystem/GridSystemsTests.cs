@@ -58,6 +58,34 @@ namespace SpaceVox.Tests.VoxelSystem
         }
 
         [Fact]
+        public void DeeperStacksEarnTheBonusAndAFacingChangeEndsARun()
+        {
+            var grid = new VoxelGrid(new Vector3Int(3, 5, 1));
+            for (int y = 0; y < 3; y++) grid.Set(new Vector3Int(0, y, 0), VoxelType.Thruster, Vector3Int.down);
+            grid.Set(new Vector3Int(2, 0, 0), VoxelType.Thruster, Vector3Int.down);
+            grid.Set(new Vector3Int(2, 1, 0), VoxelType.Thruster, Vector3Int.left);
+            grid.Set(new Vector3Int(1, 4, 0), VoxelType.Thruster);
+
+            ThrusterStack deep = grid.ThrusterStacks[0];
+            Assert.Equal((3, 2f, 48f), (deep.depth, deep.multiplier, deep.TotalThrust));
+            Assert.Equal(4, grid.ThrusterStacks.Count);
+            // A thruster placed without a facing vents the default way.
+            Assert.Equal(VoxelGrid.DefaultThrusterFacing, grid.At(new Vector3Int(1, 4, 0)).facing);
+
+            grid.StackBonus = 0f;
+            Assert.Equal(1f, grid.ThrusterStacks[0].multiplier);
+
+            // A grown copy keeps every cell, moved by the low padding.
+            grid.At(new Vector3Int(0, 0, 0)).health = 0.5f;
+            VoxelGrid grown = grid.Expanded(new Vector3Int(1, 2, 0), new Vector3Int(1, 0, 0));
+            Assert.Equal(new Vector3Int(5, 7, 1), grown.size);
+            Assert.Equal(grid.Count, grown.Count);
+            Assert.Equal(0.5f, grown.At(new Vector3Int(1, 2, 0)).health);
+            Assert.Equal(Vector3Int.left, grown.At(new Vector3Int(3, 3, 0)).facing);
+            Assert.Equal(0f, grown.StackBonus);
+        }
+
+        [Fact]
         public void AWireWithNoPathThroughTheHullFallsBackToAnL()
         {
             VoxelGrid grid = ShipBlueprint.FromRows("Gap", "E..", "..T").ToGrid();
