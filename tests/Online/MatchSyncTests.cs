@@ -70,9 +70,8 @@ namespace SpaceVox.Tests.Online
             System.Environment.SetEnvironmentVariable("SPACEVOX_SERVICES", services);
             using Peer host = Peer.Start("-netautotest", "host", "-profile", "A");
             using Peer client = Peer.Start("-netautotest", "client", "-profile", "B");
-            var clock = System.Diagnostics.Stopwatch.StartNew();
-            while ((!host.HasExited || !client.HasExited) && clock.Elapsed.TotalSeconds < 280) System.Threading.Thread.Sleep(200);
-            Assert.True(host.HasExited && client.HasExited);
+            Assert.True(host.WaitForExit(280000));
+            Assert.True(client.WaitForExit(30000));
             Assert.Contains("[AUTOTEST] DONE", host.Output);
             Assert.Contains("[AUTOTEST] DONE", client.Output);
             Assert.Equal(0, host.ExitCode);

@@ -45,8 +45,15 @@ namespace SpaceVox.Tests.Online
             get { lock (output) return output.ToString(); }
         }
 
-        public bool HasExited => process.HasExited;
         public int ExitCode => process.ExitCode;
+
+        /// <summary>Waits for the peer to end by itself, then for the last of its output.</summary>
+        public bool WaitForExit(int milliseconds)
+        {
+            if (!process.WaitForExit(milliseconds)) return false;
+            process.WaitForExit();
+            return true;
+        }
 
         public void Send(string command)
         {
