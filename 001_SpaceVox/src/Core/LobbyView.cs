@@ -96,7 +96,7 @@ namespace SpaceVox.Core
             }
 
             // The handoff happens at once in every case except one: a sparring round that is still
-            // running on the main menu. Only then does the overlay wait for the host's choice. A
+            // running with the match on screen. Only then does the overlay wait for the host's choice. A
             // round that is already over, or any other screen, leads straight to the Shipyard.
             if (!chooser.IsSparring || chooser.Screen != ChooserScreen.Hidden
                 || match == null || match.State != MatchState.Running)
@@ -285,8 +285,8 @@ namespace SpaceVox.Core
             }
 
             bool onMenu = chooser.Screen == ChooserScreen.Lobby;
-            // The sparring overlay shows only for the host of the session who is sparring on the
-            // main menu. A joining pilot never sees it, and neither does anyone in an AI match
+            // The sparring overlay shows only for the host of the session who is sparring with the
+            // match on screen. A joining pilot never sees it, and neither does anyone in an AI match
             // started from the bottom bar.
             bool spareOverlay = chooser.IsSparring && chooser.Screen == ChooserScreen.Hidden
                 && session.IsHostSession;

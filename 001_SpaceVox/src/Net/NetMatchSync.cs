@@ -514,7 +514,8 @@ namespace SpaceVox.Net
             // the host, so removing it or adding a draw before it puts every later random value
             // out of step.
             Random.Range(0f, 360f);
-            // Outside the setup screen the chooser launches. Otherwise the match starts directly.
+            // A set's first round starts from the chooser, which launches; later rounds, with the
+            // chooser hidden, start the match directly.
             if (chooser.Screen != ChooserScreen.Hidden)
                 chooser.Launch();
             else
