@@ -85,9 +85,13 @@ namespace SpaceVox.Tests.Duel
             Assert.True(DebrisPool.Instance.Active.Count > debrisBefore);
             Assert.True(ship.Grid.Count < before - 6);
 
+            // A round fired into the drifting chunk breaks it up.
             VoxelChunk chunk = chunks[0];
-            chunk.Shatter();
-            Engine.Frame(Arena.Frame);
+            Engine.Run(0.5f, Arena.Frame);
+            Vector3 target = chunk.Body.worldCenterOfMass;
+            var spec = new ProjectileSpec { damage = 4f, lifetime = 1f, radius = 0.12f, stackDepth = 1 };
+            ProjectilePool.GetOrCreate().Fire(match.Ships[1], target + Vector3.left * 4f, Vector3.right * 30f, in spec);
+            Engine.Run(0.3f, Arena.Frame);
             Assert.True(chunk == null);
         }
 
