@@ -15,15 +15,23 @@ namespace SpaceVox.Tests.Duel
         public static MatchManager StartRound(ShipBlueprint first = null, ShipBlueprint second = null,
             bool firstAi = false, bool secondAi = false, int seed = 7, bool ufo = false)
         {
-            MatchManager match = GameScene.BuildArena();
-            UnityEngine.Random.InitState(seed);
+            MatchManager match = Prepare(first, second, seed);
             match.UfoEnabled = ufo;
-            match.SetLoadout(0, first ?? ShipPresets.Lance());
-            match.SetLoadout(1, second ?? ShipPresets.Lance());
             match.SetAiControlled(0, firstAi);
             match.SetAiControlled(1, secondAi);
             match.StartMatch();
             Engine.Frame(Frame);
+            return match;
+        }
+
+        /// <summary>A fresh scene with the loadouts set and no saucer, the round not yet started.</summary>
+        public static MatchManager Prepare(ShipBlueprint first = null, ShipBlueprint second = null, int seed = 7)
+        {
+            MatchManager match = GameScene.BuildArena();
+            UnityEngine.Random.InitState(seed);
+            match.UfoEnabled = false;
+            match.SetLoadout(0, first ?? ShipPresets.Lance());
+            match.SetLoadout(1, second ?? ShipPresets.Lance());
             return match;
         }
 

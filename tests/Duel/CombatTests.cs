@@ -12,23 +12,13 @@ namespace SpaceVox.Tests.Duel
         /// <summary>A round with the first ship's nose six units under the second's, the two facing.</summary>
         static MatchManager FaceOff(ShipArmament first, ShipArmament second = default)
         {
-            MatchManager match = GameScene();
+            MatchManager match = Arena.Prepare(seed: 3);
             match.SetArmament(0, first);
             match.SetArmament(1, second);
             match.StartMatch();
             Engine.Frame(Arena.Frame);
             Arena.Place(match.Ships[0], new Vector2(-30f, 10f), 0f);
             Arena.Place(match.Ships[1], new Vector2(-30f, 22f), 180f);
-            return match;
-        }
-
-        static MatchManager GameScene()
-        {
-            MatchManager match = SpaceVox.Play.GameScene.BuildArena();
-            UnityEngine.Random.InitState(3);
-            match.UfoEnabled = false;
-            match.SetLoadout(0, ShipPresets.Lance());
-            match.SetLoadout(1, ShipPresets.Lance());
             return match;
         }
 
@@ -72,7 +62,7 @@ namespace SpaceVox.Tests.Duel
         [Fact]
         public void AShipWithTooFewGunsFiresTheBlaster()
         {
-            MatchManager match = GameScene();
+            MatchManager match = Arena.Prepare(seed: 3);
             match.SetLoadout(0, ShipPresets.Dart());
             match.SetArmament(0, new ShipArmament(PrimaryWeapon.TwinCannons, SpecialAbility.None));
             match.StartMatch();
