@@ -59,7 +59,7 @@ namespace SpaceVox.Play
                 case "":
                     return null;
                 default:
-                    return "unknown command: " + line;
+                    return "unknown command: " + line + System.Environment.NewLine;
             }
         }
 

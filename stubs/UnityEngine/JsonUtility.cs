@@ -23,7 +23,7 @@ namespace UnityEngine
             return Encoding.UTF8.GetString(stream.ToArray());
         }
 
-        /// <summary>Throws <see cref="ArgumentException"/> when the text is not JSON, as Unity does.</summary>
+        /// <summary>Throws <see cref="ArgumentException"/> when the text is not JSON or a value does not fit its field, as Unity does.</summary>
         public static T FromJson<T>(string json)
         {
             if (string.IsNullOrEmpty(json)) return default;
@@ -36,7 +36,7 @@ namespace UnityEngine
             {
                 throw new ArgumentException("JSON parse error: " + e.Message, e);
             }
-            catch (InvalidOperationException e)
+            catch (Exception e) when (e is InvalidOperationException || e is FormatException || e is OverflowException)
             {
                 throw new ArgumentException("JSON value does not fit its field: " + e.Message, e);
             }

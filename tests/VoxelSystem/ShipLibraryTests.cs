@@ -31,8 +31,14 @@ namespace SpaceVox.Tests.VoxelSystem
             Directory.CreateDirectory(folder);
             string broken = Path.Combine(folder, "Broken.json");
             File.WriteAllText(broken, "{ \"name\": \"x\", \"cells\": [ {\"x\": 1,");
+            string fraction = Path.Combine(folder, "Fraction.json");
+            File.WriteAllText(fraction, "{ \"name\": \"x\", \"cells\": [ {\"x\": 1.5, \"y\": 0, \"type\": \"Shell\"} ] }");
+            string huge = Path.Combine(folder, "Huge.json");
+            File.WriteAllText(huge, "{ \"name\": \"x\", \"cells\": [ {\"x\": 99999999999, \"y\": 0, \"type\": \"Shell\"} ] }");
 
             Assert.False(ShipLibrary.TryLoad(broken, out _));
+            Assert.False(ShipLibrary.TryLoad(fraction, out _));
+            Assert.False(ShipLibrary.TryLoad(huge, out _));
             Assert.False(ShipLibrary.TryLoad(Path.Combine(folder, "Gone.json"), out _));
             Directory.Delete(folder, true);
         }
