@@ -97,7 +97,6 @@ namespace UnityEngine.InputSystem
     {
         Value,
         Button,
-        PassThrough,
     }
 
     public class InputActionMap : IDisposable

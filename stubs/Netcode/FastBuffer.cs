@@ -9,11 +9,7 @@ namespace Unity.Collections
 {
     public enum Allocator
     {
-        Invalid,
-        None,
         Temp,
-        TempJob,
-        Persistent,
     }
 }
 

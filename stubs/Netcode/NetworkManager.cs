@@ -23,20 +23,10 @@ namespace Unity.Networking.Transport.Relay
         {
             Host = host;
             Port = port;
-            AllocationId = allocationId;
-            ConnectionData = connectionData;
-            HostConnectionData = hostConnectionData;
-            Key = key;
-            IsSecure = isSecure;
         }
 
         public string Host { get; }
         public ushort Port { get; }
-        public byte[] AllocationId { get; }
-        public byte[] ConnectionData { get; }
-        public byte[] HostConnectionData { get; }
-        public byte[] Key { get; }
-        public bool IsSecure { get; }
     }
 }
 
@@ -44,9 +34,7 @@ namespace Unity.Netcode
 {
     public enum NetworkDelivery
     {
-        Unreliable,
         UnreliableSequenced,
-        Reliable,
         ReliableSequenced,
         ReliableFragmentedSequenced,
     }

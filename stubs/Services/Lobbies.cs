@@ -19,7 +19,6 @@ namespace Unity.Services.Lobbies.Models
         {
             Public,
             Member,
-            Private,
         }
 
         public DataObject(VisibilityOptions visibility, string value = default)
@@ -37,8 +36,6 @@ namespace Unity.Services.Lobbies.Models
         public enum VisibilityOptions
         {
             Public,
-            Member,
-            Private,
         }
 
         public PlayerDataObject(VisibilityOptions visibility, string value = default)
@@ -67,15 +64,13 @@ namespace Unity.Services.Lobbies.Models
     public class Lobby
     {
         public string Id { get; internal set; }
-        public string Name { get; internal set; }
         public int MaxPlayers { get; internal set; }
         public int AvailableSlots => MaxPlayers - Players.Count;
-        public bool IsPrivate { get; internal set; }
-        public bool IsLocked { get; internal set; }
+        /// <summary>Nothing here locks a lobby.</summary>
+        public bool IsLocked { get; }
         public List<Player> Players { get; internal set; } = new List<Player>();
         public Dictionary<string, DataObject> Data { get; internal set; }
         public DateTime Created { get; internal set; }
-        public DateTime LastUpdated { get; internal set; }
     }
 
     public class QueryResponse
@@ -88,83 +83,40 @@ namespace Unity.Services.Lobbies.Models
         public enum FieldOptions
         {
             AvailableSlots,
-            MaxPlayers,
-            Name,
-            Created,
-            LastUpdated,
         }
 
         public enum OpOptions
         {
-            EQ,
-            NE,
-            LT,
-            LE,
             GT,
-            GE,
         }
 
         public QueryFilter(FieldOptions field, string value, OpOptions op)
         {
-            Field = field;
             Value = value;
-            Op = op;
         }
 
-        public FieldOptions Field { get; }
         public string Value { get; }
-        public OpOptions Op { get; }
 
-        internal bool Accepts(Lobby lobby)
-        {
-            int compared = Field switch
-            {
-                FieldOptions.AvailableSlots => lobby.AvailableSlots.CompareTo(int.Parse(Value)),
-                FieldOptions.MaxPlayers => lobby.MaxPlayers.CompareTo(int.Parse(Value)),
-                FieldOptions.Name => string.CompareOrdinal(lobby.Name, Value),
-                FieldOptions.Created => lobby.Created.CompareTo(DateTime.Parse(Value)),
-                _ => lobby.LastUpdated.CompareTo(DateTime.Parse(Value)),
-            };
-            return Op switch
-            {
-                OpOptions.EQ => compared == 0,
-                OpOptions.NE => compared != 0,
-                OpOptions.LT => compared < 0,
-                OpOptions.LE => compared <= 0,
-                OpOptions.GT => compared > 0,
-                _ => compared >= 0,
-            };
-        }
+        /// <summary>The game asks only for free slots over a number.</summary>
+        internal bool Accepts(Lobby lobby) => lobby.AvailableSlots > int.Parse(Value);
     }
 
     public class QueryOrder
     {
         public enum FieldOptions
         {
-            Name,
-            MaxPlayers,
-            AvailableSlots,
             Created,
-            LastUpdated,
         }
 
         public QueryOrder(bool asc, FieldOptions field)
         {
             Asc = asc;
-            Field = field;
         }
 
         public bool Asc { get; }
-        public FieldOptions Field { get; }
 
-        internal IComparable Key(Lobby lobby) => Field switch
-        {
-            FieldOptions.Name => lobby.Name,
-            FieldOptions.MaxPlayers => lobby.MaxPlayers,
-            FieldOptions.AvailableSlots => lobby.AvailableSlots,
-            FieldOptions.Created => lobby.Created,
-            _ => lobby.LastUpdated,
-        };
+        /// <summary>The game orders only by when a lobby was made.</summary>
+        internal IComparable Key(Lobby lobby) => lobby.Created;
     }
 }
 
@@ -219,9 +171,9 @@ namespace Unity.Services.Lobbies
 
         sealed class Record
         {
-            public string Id, Name, HostId;
+            public string Id, HostId;
             public int MaxPlayers;
-            public bool IsPrivate, IsLocked;
+            public bool IsPrivate;
             public DateTime Created, LastUpdated;
             public List<(string id, Dictionary<string, (int visibility, string value)> data)> Players = new();
             public Dictionary<string, (int visibility, string value)> Data = new();
@@ -241,7 +193,6 @@ namespace Unity.Services.Lobbies
                 var record = new Record
                 {
                     Id = Guid.NewGuid().ToString("N").Substring(0, 12),
-                    Name = lobbyName,
                     HostId = Me,
                     MaxPlayers = maxPlayers,
                     IsPrivate = options?.IsPrivate ?? false,
@@ -288,7 +239,6 @@ namespace Unity.Services.Lobbies
         {
             return Run(() => Edit(lobbyId, record =>
             {
-                if (record.IsLocked) throw new LobbyServiceException("the lobby is locked");
                 if (record.Players.All(p => p.id != Me))
                 {
                     if (record.Players.Count >= record.MaxPlayers) throw new LobbyServiceException("the lobby is full");
@@ -347,12 +297,8 @@ namespace Unity.Services.Lobbies
             return new Lobby
             {
                 Id = record.Id,
-                Name = record.Name,
                 MaxPlayers = record.MaxPlayers,
-                IsPrivate = record.IsPrivate,
-                IsLocked = record.IsLocked,
                 Created = record.Created,
-                LastUpdated = record.LastUpdated,
                 Data = data,
                 Players = record.Players.Select(p => new Player(p.id, null, p.data.ToDictionary(
                     d => d.Key, d => new PlayerDataObject((PlayerDataObject.VisibilityOptions)d.Value.visibility, d.Value.value)))).ToList(),

@@ -18,7 +18,6 @@ namespace Unity.Services.Core
     public enum ServicesInitializationState
     {
         Uninitialized,
-        Initializing,
         Initialized,
     }
 

@@ -57,10 +57,6 @@ namespace UnityEngine
 
     public enum RuntimeInitializeLoadType
     {
-        AfterSceneLoad,
-        BeforeSceneLoad,
-        AfterAssembliesLoaded,
-        BeforeSplashScreen,
         SubsystemRegistration,
     }
 

@@ -5,9 +5,7 @@ namespace UnityEngine
     public enum AudioDataLoadState
     {
         Unloaded,
-        Loading,
         Loaded,
-        Failed,
     }
 
     public class AudioClip : Object

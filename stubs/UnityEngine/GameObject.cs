@@ -157,10 +157,7 @@ namespace UnityEngine
     public enum PrimitiveType
     {
         Sphere,
-        Capsule,
-        Cylinder,
         Cube,
-        Plane,
         Quad,
     }
 

@@ -37,41 +37,23 @@ namespace UnityEngine
     {
         UpperLeft,
         UpperCenter,
-        UpperRight,
         MiddleLeft,
         MiddleCenter,
-        MiddleRight,
-        LowerLeft,
-        LowerCenter,
-        LowerRight,
     }
 
     public enum FontStyle
     {
-        Normal,
         Bold,
-        Italic,
-        BoldAndItalic,
     }
 
     public enum ScaleMode
     {
         StretchToFill,
-        ScaleAndCrop,
-        ScaleToFit,
     }
 
     public enum EventType
     {
-        MouseDown,
-        MouseUp,
-        MouseMove,
-        MouseDrag,
-        KeyDown,
-        KeyUp,
-        ScrollWheel,
         Repaint,
-        Layout,
     }
 
     /// <summary>The stand-in loop sends OnGUI once a frame, as the repaint pass.</summary>

@@ -7,24 +7,16 @@ namespace UnityEngine
     public enum ParticleSystemStopBehavior
     {
         StopEmittingAndClear,
-        StopEmitting,
     }
 
     public enum ParticleSystemSimulationSpace
     {
-        Local,
         World,
-        Custom,
     }
 
     public enum ParticleSystemRenderMode
     {
         Billboard,
-        Stretch,
-        HorizontalBillboard,
-        VerticalBillboard,
-        Mesh,
-        None,
     }
 
     [RequireComponent(typeof(ParticleSystemRenderer))]

@@ -9,8 +9,6 @@ namespace UnityEngine.Rendering
     {
         Off,
         On,
-        TwoSided,
-        ShadowsOnly,
     }
 }
 
@@ -66,10 +64,6 @@ namespace UnityEngine
     public enum MaterialGlobalIlluminationFlags
     {
         None = 0,
-        RealtimeEmissive = 1,
-        BakedEmissive = 2,
-        EmissiveIsBlack = 4,
-        AnyEmissive = 3,
     }
 
     public class Material : Object
@@ -255,21 +249,15 @@ namespace UnityEngine
     {
         Point,
         Bilinear,
-        Trilinear,
     }
 
     public enum TextureWrapMode
     {
-        Repeat,
         Clamp,
-        Mirror,
-        MirrorOnce,
     }
 
     public enum TextureFormat
     {
-        Alpha8 = 1,
-        RGB24 = 3,
         RGBA32 = 4,
     }
 
