@@ -166,6 +166,10 @@ namespace SpaceVox.Tests.Duel
             Engine.Run(1f, Arena.Frame);
             UnityEngine.InputSystem.Keyboard.current.Release("rightCtrl");
             Assert.True(pilotShip.GetComponent<ShipShield>().Activations > 0);
+
+            // Switched off, the pilot hands the ship back to the player's keys.
+            pilot.enabled = false;
+            Assert.True(pilotShip.GetComponent<ShipInputReader>().enabled);
         }
 
         [Fact]

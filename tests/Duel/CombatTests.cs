@@ -60,6 +60,26 @@ namespace SpaceVox.Tests.Duel
         }
 
         [Fact]
+        public void AStackedBoltsHaloSitsOnItAndAFullPoolFreesTheOldestShot()
+        {
+            MatchManager match = FaceOff(ShipArmament.Plain);
+            // The lance's two-deep gun draws one halo layer around its bolt.
+            Arena.Hold("space", 0.02f);
+            Projectile bolt = ProjectilePool.Instance.Active[0];
+            Transform halo = bolt.transform.Find("GlowLayer1");
+            Assert.True(halo.gameObject.activeSelf);
+            Assert.True(((Vector2)(halo.position - bolt.transform.position)).magnitude < 0.001f);
+
+            // Past the cap, each new shot frees the oldest; every shot is told apart by its x.
+            ProjectilePool.Instance.ReleaseAll();
+            var spec = new ProjectileSpec { lifetime = 10f, radius = 0.1f, stackDepth = 1 };
+            for (int i = 0; i < 130; i++)
+                ProjectilePool.Instance.Fire(match.Ships[0], new Vector3(i, 60f, 0f), Vector3.zero, spec);
+            Assert.Equal(Enumerable.Range(2, 128).Select(i => (float)i),
+                ProjectilePool.Instance.Active.Select(p => p.Body.position.x).OrderBy(x => x));
+        }
+
+        [Fact]
         public void AShipWithTooFewGunsFiresTheBlaster()
         {
             MatchManager match = Arena.Prepare(seed: 3);

@@ -86,8 +86,21 @@ namespace SpaceVox.Tests.VoxelSystem
         }
 
         [Fact]
-        public void AWireWithNoPathThroughTheHullFallsBackToAnL()
+        public void AWireRunsInItsOwnPlaneAndFallsBackToAnLWithNoPath()
         {
+            // A hull whose only cells lie in the second plane routes through that plane.
+            var deep = new VoxelGrid(new Vector3Int(3, 1, 2));
+            deep.Set(new Vector3Int(0, 0, 1), VoxelType.Energy);
+            deep.Set(new Vector3Int(1, 0, 1), VoxelType.Shell);
+            deep.Set(new Vector3Int(2, 0, 1), VoxelType.Thruster);
+            var deepTraces = new List<PowerTrace>();
+            new PowerTraceRouter().Route(deep, new List<PowerLink>
+            {
+                new PowerLink { energyCell = new Vector3Int(0, 0, 1), systemCell = new Vector3Int(2, 0, 1) },
+            }, deepTraces);
+            Assert.True(deepTraces[0].insideHull);
+
+
             VoxelGrid grid = ShipBlueprint.FromRows("Gap", "E..", "..T").ToGrid();
             var links = new List<PowerLink>
             {

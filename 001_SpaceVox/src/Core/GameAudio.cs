@@ -229,6 +229,9 @@ namespace SpaceVox.Core
                 {
                     if (cue == SoundCue.DroneLaser || cue == SoundCue.ShieldDeflect)
                         PlayOn(popSources, ref nextPopVoice, LastCueClip, 0.35f, Jitter(ImpactInterval));
+                    // Synthesised pops and impacts keep to the burst pool too, like their samples.
+                    else if (cue == SoundCue.VoxelPop || cue == SoundCue.DebrisPop || cue == SoundCue.Impact)
+                        PlayOn(popSources, ref nextPopVoice, LastCueClip, SynthCueVolume, Jitter(0.02f));
                     else
                         PlayOn(sources, ref nextVoice, LastCueClip, SynthCueVolume, Jitter(0.02f));
                 }

@@ -51,14 +51,22 @@ namespace SpaceVox.Core
         /// </summary>
         static readonly Texture2D[] cracks = new Texture2D[4];
 
-        // Static field clearing is disabled under persistent domains, so drop
-        // the cached textures (built with HideFlags.HideAndDontSave) when a
-        // fresh domain reloads.
+        // Static field clearing is disabled under persistent domains, so destroy
+        // the cached textures (built with HideFlags.HideAndDontSave, which nothing
+        // else unloads) and drop them when a fresh session starts.
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
         static void ResetStatics()
         {
-            for (int i = 0; i < faces.Length; i++) faces[i] = null;
-            for (int i = 0; i < cracks.Length; i++) cracks[i] = null;
+            for (int i = 0; i < faces.Length; i++)
+            {
+                if (faces[i] != null) Object.Destroy(faces[i]);
+                faces[i] = null;
+            }
+            for (int i = 0; i < cracks.Length; i++)
+            {
+                if (cracks[i] != null) Object.Destroy(cracks[i]);
+                cracks[i] = null;
+            }
         }
 
         /// <summary>Background colour of the mood's placeholder, for snapshot tests.</summary>
@@ -100,7 +108,7 @@ namespace SpaceVox.Core
             tex.filterMode = FilterMode.Point;
             tex.wrapMode = TextureWrapMode.Clamp;
             // HideAndDontSave keeps the texture out of scene saves and unloads, which is why
-            // ResetStatics only drops references.
+            // ResetStatics destroys it.
             tex.hideFlags = HideFlags.HideAndDontSave;
             return tex;
         }

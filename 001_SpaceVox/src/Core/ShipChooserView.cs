@@ -1133,7 +1133,7 @@ namespace SpaceVox.Core
             y += unit * 2.5f;
 
             step = DrawLoadoutRow(x, y, inner, specialNames[player],
-                "Special: " + Armaments.Special(armament.special).summary + " Key: " + ShipInputReader.SpecialKey(player) + ".");
+                "Special: " + Armaments.Special(armament.special).summary + " Key: " + ShipInputReader.SpecialKey(chooser.IsOnline ? 0 : player) + ".");
             if (step != 0)
             {
                 chooser.CycleSpecial(player, step);

@@ -277,8 +277,8 @@ namespace SpaceVox.Core
 
                 var rect = new Rect(0f, y, width, line);
                 GUIStyle style = heading ? ui.Bold : ui.Centered;
-                // This replaces the Bold choice. The cached style keeps the font size from its
-                // first creation even if the unit changes later.
+                // This replaces the Bold choice. The cached style takes the current unit's font
+                // size on every call, so headings scale with the rest of the crawl.
                 if (heading) style = HeadingStyle();
 
                 // Faint copies either side give the text a soft colour fringe.
@@ -299,9 +299,9 @@ namespace SpaceVox.Core
                 heading = new GUIStyle(ui.Bold)
                 {
                     alignment = TextAnchor.MiddleCenter,
-                    fontSize = Mathf.RoundToInt(ui.Unit * 2.9f),
                 };
             }
+            heading.fontSize = Mathf.RoundToInt(ui.Unit * 2.9f);
             return heading;
         }
 
@@ -314,9 +314,8 @@ namespace SpaceVox.Core
             float unit = ui.Unit;
             var entry = new Rect(width - unit * 34f, height - unit * 9f, unit * 31f, unit * 6.5f);
 
-            // This shows "LOBBY" rather than LobbyLabel. Either way the button calls Skip, and
-            // Skip leaves through the chooser.
-            string button = chooser.HasLobby ? "LOBBY" : EntryLabel;
+            // Either way the button calls Skip, and Skip leaves through the chooser.
+            string button = chooser.HasLobby ? LobbyLabel : EntryLabel;
             if (ui.BigButton(entry, button, ui.accentColor, true, "Enter, Space or Esc also work."))
                 Skip();
 

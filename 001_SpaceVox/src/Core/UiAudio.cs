@@ -58,7 +58,9 @@ namespace SpaceVox.Core
             }
             else if (screen == ChooserScreen.Chooser && previous == ChooserScreen.Hidden && launched)
             {
-                // Coming back after launching is a cancel, not the usual open.
+                // Coming back after launching is a cancel, not the usual open. The flag is spent
+                // here, so a later open from hidden is the usual one again.
+                launched = false;
                 Play(SoundCue.UiBack);
             }
             else if (screen == ChooserScreen.Chooser && previous == ChooserScreen.Assembly)

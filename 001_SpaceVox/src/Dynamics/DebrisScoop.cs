@@ -302,7 +302,7 @@ namespace SpaceVox.Dynamics
             if (pull <= 0f || distance < 0.001f) return;
             // Only the nearest crippled ship pulls: several all aiming at one cube
             // would cancel out.
-            if (!IsNearestTo(cube.position, distance)) return;
+            if (!IsNearestTo(cube.position, distance, type, graft)) return;
 
             cube.AddForce(toward / distance * pull, ForceMode.Acceleration);
             if (pullDrag > 0f && voxelBody.Body != null)
@@ -318,15 +318,18 @@ namespace SpaceVox.Dynamics
             PullingCount++;
         }
 
-        private bool IsNearestTo(Vector3 cube, float distance)
+        private bool IsNearestTo(Vector3 cube, float distance, VoxelType type, VoxelType graft)
         {
             for (int i = 0; i < Active.Count; i++)
             {
                 var other = Active[i];
-                // Destroyed or uncrippled ships don't compete. Ties go to this ship, so two ships
-                // at the same distance may both pull.
+                // Destroyed or uncrippled ships don't compete, nor do ships that would refuse
+                // this cube. Ties go to this ship, so two ships at the same distance may both pull.
                 if (other == this || other.voxelBody.IsDestroyed) continue;
                 if (other.voxelBody.Body == null || !other.voxelBody.IsCrippled) continue;
+                if (type == VoxelType.Energy
+                    ? !other.power.HasCore
+                    : graft == VoxelType.Core && other.power.HasCore) continue;
                 Vector3 toward = other.voxelBody.Body.worldCenterOfMass - cube;
                 toward.z = 0f;
                 if (toward.magnitude < distance) return false;

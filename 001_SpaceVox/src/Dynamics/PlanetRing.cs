@@ -482,11 +482,12 @@ namespace SpaceVox.Dynamics
         // --- behaviour --------------------------------------------------------
         void Update()
         {
-            if (motes == null || motes.Length == 0) return;
             float now = Time.time;
             float dt = Time.deltaTime;
 
+            // Darkened segments recover even on a ring with no motes.
             RecoverSegments(now, dt);
+            if (motes == null || motes.Length == 0) return;
 
             for (int i = 0; i < motes.Length; i++)
             {

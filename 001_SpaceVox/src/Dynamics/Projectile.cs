@@ -203,8 +203,8 @@ namespace SpaceVox.Dynamics
 
                 float scaleForLayer = LayerScale(layerNumber);
                 layerTransforms[i].localScale = new Vector3(scaleForLayer, scaleForLayer, 1f);
-                // Behind the core, and pushed back in z enough that it never z-fights.
-                layerTransforms[i].localPosition = new Vector3(0f, ReferenceRadius * layerNumber, 0.01f * layerNumber);
+                // Centred on the core, and pushed back in z enough that it never z-fights.
+                layerTransforms[i].localPosition = new Vector3(0f, 0f, 0.01f * layerNumber);
 
                 // Each rung is dimmer than the one under it.
                 block.SetFloat(IntensityId,

@@ -77,8 +77,8 @@ namespace SpaceVox.Dynamics
 
         public Projectile Fire(ShipVoxelBody owner, Vector3 position, Vector3 velocity, in ProjectileSpec spec)
         {
-            // At the cap the oldest shot is freed first. Swap-removal reorders the list, so index
-            // 0 is oldest only until the first out-of-order release.
+            // At the cap the oldest shot is freed first. Release keeps the list in firing order,
+            // so index 0 is always the oldest.
             if (active.Count >= maxActive)
                 Release(active[0]);
 
@@ -102,12 +102,11 @@ namespace SpaceVox.Dynamics
             if (index < 0 || index >= active.Count || active[index] != piece)
                 return;
 
-            int last = active.Count - 1;
-            // Swap-remove: the last shot moves into the freed slot and takes its index, keeping
-            // removal O(1). With three shots, releasing index 0 moves the shot at 2 to 0.
-            active[index] = active[last];
-            active[index].ActiveIndex = index;
-            active.RemoveAt(last);
+            // The later shots close up and take their new indices, so the list stays in firing
+            // order. With three shots, releasing index 0 moves the shots at 1 and 2 to 0 and 1.
+            active.RemoveAt(index);
+            for (int i = index; i < active.Count; i++)
+                active[i].ActiveIndex = i;
             piece.ActiveIndex = -1;
             piece.Retire();
             free.Push(piece);
@@ -115,8 +114,8 @@ namespace SpaceVox.Dynamics
 
         public void ReleaseAll()
         {
-            // Walking backwards keeps the indices still to visit valid while swap-remove shrinks
-            // the list.
+            // Walking backwards releases the last shot each time, so no index still to visit
+            // moves.
             for (int i = active.Count - 1; i >= 0; i--)
                 Release(active[i]);
         }

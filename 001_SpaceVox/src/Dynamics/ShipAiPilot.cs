@@ -66,6 +66,9 @@ namespace SpaceVox.Dynamics
         float noiseSeed;
         AiProfile profile;
         AiTrigger trigger;
+        /// <summary>Whether OnEnable found the input reader on, so OnDisable hands the ship back
+        /// only to a reader that was driving it.</summary>
+        bool readerWasEnabled;
 
         public AiDifficulty Difficulty => difficulty;
         public AiProfile Profile => profile;
@@ -120,6 +123,7 @@ namespace SpaceVox.Dynamics
 
         void OnEnable()
         {
+            readerWasEnabled = reader != null && reader.enabled;
             if (reader != null) reader.enabled = false;
         }
 
@@ -128,6 +132,7 @@ namespace SpaceVox.Dynamics
             IsAvoidingPlanet = false;
             LastInput = default;
             if (controller != null) controller.SetInput(default);
+            if (readerWasEnabled && reader != null) reader.enabled = true;
         }
 
         void Update()

@@ -70,6 +70,7 @@ namespace SpaceVox.Net
         void OnDestroy()
         {
             Wire(false);
+            Unhook();
         }
 
         void Wire(bool on)
@@ -226,15 +227,28 @@ namespace SpaceVox.Net
                 // The index is copied per iteration so that each lambda reports its own ship
                 // rather than the final loop value.
                 int index = i;
-                ship.OnVoxelHealthChanged += (cell, health, pos) => Queue(index, EventKind.Health, cell, health, pos);
-                ship.OnVoxelDestroyed += (cell, voxel) => Queue(index, EventKind.Destroyed, cell, 0f, ship.CellToWorld(cell));
-                ship.OnShipDestroyed += () => Queue(index, EventKind.Killed, default(Vector3Int), 0f, ship.transform.position);
+                System.Action<Vector3Int, float, Vector3> healthChanged = (cell, health, pos) => Queue(index, EventKind.Health, cell, health, pos);
+                System.Action<Vector3Int, Voxel> destroyed = (cell, voxel) => Queue(index, EventKind.Destroyed, cell, 0f, ship.CellToWorld(cell));
+                System.Action killed = () => Queue(index, EventKind.Killed, default(Vector3Int), 0f, ship.transform.position);
+                ship.OnVoxelHealthChanged += healthChanged;
+                ship.OnVoxelDestroyed += destroyed;
+                ship.OnShipDestroyed += killed;
                 hooked.Add(ship);
+                unhooks.Add(() =>
+                {
+                    ship.OnVoxelHealthChanged -= healthChanged;
+                    ship.OnVoxelDestroyed -= destroyed;
+                    ship.OnShipDestroyed -= killed;
+                });
             }
         }
 
         void Unhook()
         {
+            // Each ship's handlers come off with it, so a reused ship never reports twice.
+            foreach (System.Action unhook in unhooks)
+                unhook();
+            unhooks.Clear();
             hooked.Clear();
         }
 
@@ -278,6 +292,7 @@ namespace SpaceVox.Net
 
         readonly List<VoxelEvent> pending = new List<VoxelEvent>();
         readonly List<ShipVoxelBody> hooked = new List<ShipVoxelBody>();
+        readonly List<System.Action> unhooks = new List<System.Action>();
 
         void HandleScooped(ShipVoxelBody ship, VoxelType type, Vector3 position)
         {

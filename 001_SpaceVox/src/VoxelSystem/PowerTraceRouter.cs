@@ -113,7 +113,7 @@ namespace SpaceVox.VoxelSystem
                     if (nx < 0 || ny < 0 || nx >= width || ny >= height) continue;
                     // Empty cells are walls; only occupied cells carry a wire. The start cell
                     // itself is not checked.
-                    if (grid.TypeAt(new Vector3Int(nx, ny, 0)) == VoxelType.Empty) continue;
+                    if (grid.TypeAt(new Vector3Int(nx, ny, from.z)) == VoxelType.Empty) continue;
 
                     // Reuse is read before this wire is counted, so a wire does not pay for
                     // itself. Example: a straight step into a cell two wires already use costs 10

@@ -269,6 +269,18 @@ namespace SpaceVox.VoxelSystem
             {
                 Destroy(trimMesh);
             }
+            // Without a scorch material each overlay made its own, which goes with the ship.
+            if (scorchMaterial == null)
+            {
+                if (scorchRenderer != null)
+                {
+                    Destroy(scorchRenderer.sharedMaterial);
+                }
+                if (trimRenderer != null)
+                {
+                    Destroy(trimRenderer.sharedMaterial);
+                }
+            }
         }
 
         // Once per frame, not per cell: a volley hitting dozens of blocks would otherwise re-mesh
