@@ -59,7 +59,7 @@ namespace SpaceVox.Core
         private int nextPopVoice;
 
         /// <summary>Synthesised weapon clips, built on first use and cached by depth.</summary>
-        private readonly AudioClip[] weaponClips = new AudioClip[9];
+        private readonly AudioClip[] weaponClips = new AudioClip[AudioTuning.MaxWeaponDepth + 1];
 
         /// <summary>How many times each cue has played.</summary>
         private readonly int[] cuePlays = new int[SoundLibrary.CueCount];
@@ -71,9 +71,9 @@ namespace SpaceVox.Core
         public int WeaponShotsPlayed { get; private set; }
         public int PickupsPlayed { get; private set; }
         public int LastWeaponDepth { get; private set; }
-        public UnityEngine.AudioClip LastWeaponClip { get; private set; }
+        public AudioClip LastWeaponClip { get; private set; }
         public float LastWeaponPitch { get; private set; } = 1f;
-        public UnityEngine.AudioClip LastCueClip { get; private set; }
+        public AudioClip LastCueClip { get; private set; }
 
         /// <summary>Whether the library carries samples for a cue.</summary>
         public bool HasCue(SoundCue cue)
@@ -93,7 +93,7 @@ namespace SpaceVox.Core
                 // sample.
                 if (synthThrusterLoop == null)
                     synthThrusterLoop = ChipSynth.ToClip("ThrusterLoop",
-                        ChipSynth.RenderThrusterLoop(22050), 22050);
+                        ChipSynth.RenderThrusterLoop(ChipSynth.SampleRate), ChipSynth.SampleRate);
                 return synthThrusterLoop;
             }
         }
@@ -109,8 +109,8 @@ namespace SpaceVox.Core
             depth = AudioTuning.ClampDepth(depth);
             if (weaponClips[depth] == null)
                 weaponClips[depth] = ChipSynth.ToClip("WeaponFire_" + depth,
-                    ChipSynth.RenderWeapon(depth, 22050),
-                    22050);
+                    ChipSynth.RenderWeapon(depth, ChipSynth.SampleRate),
+                    ChipSynth.SampleRate);
             return weaponClips[depth];
         }
 
@@ -262,9 +262,9 @@ namespace SpaceVox.Core
             if (synthCues[index] != null || synthCueTried[index])
                 return synthCues[index];
             synthCueTried[index] = true;
-            float[] samples = ChipSynth.RenderCue(cue, 22050);
+            float[] samples = ChipSynth.RenderCue(cue, ChipSynth.SampleRate);
             if (samples != null)
-                synthCues[index] = ChipSynth.ToClip("Synth_" + cue, samples, 22050);
+                synthCues[index] = ChipSynth.ToClip("Synth_" + cue, samples, ChipSynth.SampleRate);
             return synthCues[index];
         }
 
@@ -310,14 +310,14 @@ namespace SpaceVox.Core
             {
                 if (energyPickup == null)
                     energyPickup = ChipSynth.ToClip("PickupEnergy",
-                        ChipSynth.RenderPickup(1f, 22050), 22050);
+                        ChipSynth.RenderPickup(1f, ChipSynth.SampleRate), ChipSynth.SampleRate);
                 PlayOn(sources, ref nextVoice, energyPickup, 0.6f, 1f);
                 return;
             }
             // Every non-energy pickup type shares this one chime.
             if (weaponPickup == null)
                 weaponPickup = ChipSynth.ToClip("PickupWeapon",
-                    ChipSynth.RenderPickup(0.2f, 22050), 22050);
+                    ChipSynth.RenderPickup(0.2f, ChipSynth.SampleRate), ChipSynth.SampleRate);
             PlayOn(sources, ref nextVoice, weaponPickup, 0.6f, 1f);
         }
 
@@ -330,7 +330,7 @@ namespace SpaceVox.Core
             popSources = CreateVoices(popVoices);
             // Every depth has its own clip, so depths 1 to 8 are built here
             // rather than on the first shot.
-            for (int d = 1; d <= 8; d++)
+            for (int d = 1; d <= AudioTuning.MaxWeaponDepth; d++)
                 WeaponClip(d);
         }
 
@@ -391,30 +391,30 @@ namespace SpaceVox.Core
             if (synthShieldHit != null) Destroy(synthShieldHit);
         }
 
-        public static SoundCue CueForSpecial(SpaceVox.VoxelSystem.SpecialAbility ability)
+        public static SoundCue CueForSpecial(SpecialAbility ability)
         {
             switch (ability)
             {
-                case SpaceVox.VoxelSystem.SpecialAbility.TrackerMissile: return SoundCue.SpecialTracker;
-                case SpaceVox.VoxelSystem.SpecialAbility.MicroBlink: return SoundCue.SpecialBlink;
-                case SpaceVox.VoxelSystem.SpecialAbility.AegisPulse: return SoundCue.SpecialAegis;
-                case SpaceVox.VoxelSystem.SpecialAbility.MiniDrones: return SoundCue.SpecialDrones;
+                case SpecialAbility.TrackerMissile: return SoundCue.SpecialTracker;
+                case SpecialAbility.MicroBlink: return SoundCue.SpecialBlink;
+                case SpecialAbility.AegisPulse: return SoundCue.SpecialAegis;
+                case SpecialAbility.MiniDrones: return SoundCue.SpecialDrones;
                 default: return SoundCue.SpecialMissile;
             }
         }
 
-        private void HandleSpecialUsed(SpaceVox.Dynamics.ShipSpecial special,
-                                       SpaceVox.VoxelSystem.SpecialAbility ability, Vector3 position)
+        private void HandleSpecialUsed(ShipSpecial special,
+                                       SpecialAbility ability, Vector3 position)
         {
             Play(CueForSpecial(ability));
         }
 
-        private void HandleDroneFired(SpaceVox.Dynamics.MiniDrone drone, Vector3 position)
+        private void HandleDroneFired(MiniDrone drone, Vector3 position)
         {
             Play(SoundCue.DroneLaser);
         }
 
-        private void HandleShieldOn(SpaceVox.Dynamics.EnergyShield shield)
+        private void HandleShieldOn(EnergyShield shield)
         {
             if (!shield.IsSurge)
             {
@@ -427,11 +427,11 @@ namespace SpaceVox.Core
             if (HasCue(SoundCue.ShieldOn)) return;
             if (synthShieldOn == null)
                 synthShieldOn = ChipSynth.ToClip("ShieldOn",
-                    ChipSynth.RenderPickup(2.2f, 22050), 22050);
+                    ChipSynth.RenderPickup(2.2f, ChipSynth.SampleRate), ChipSynth.SampleRate);
             PlayOn(sources, ref nextVoice, synthShieldOn, 0.55f, 1f);
         }
 
-        private void HandleShieldHit(SpaceVox.Dynamics.EnergyShield shield, Vector3 point)
+        private void HandleShieldHit(EnergyShield shield, Vector3 point)
         {
             // A flare bubble absorbing a hit is the absorb working, not an impact,
             // so it gets the softer cue.
@@ -444,7 +444,7 @@ namespace SpaceVox.Core
             if (!Play(SoundCue.ShieldHit) || HasCue(SoundCue.ShieldHit)) return;
             if (synthShieldHit == null)
                 synthShieldHit = ChipSynth.ToClip("ShieldHit",
-                    ChipSynth.RenderPickup(0.5f, 22050), 22050);
+                    ChipSynth.RenderPickup(0.5f, ChipSynth.SampleRate), ChipSynth.SampleRate);
             PlayOn(popSources, ref nextPopVoice, synthShieldHit, 0.4f,
                    Jitter(ImpactInterval));
         }

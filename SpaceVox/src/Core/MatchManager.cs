@@ -162,7 +162,7 @@ namespace SpaceVox.Core
         /// Clears the statics before entering play, so a previous play session's
         /// singleton and pinned angle do not survive when domain reload is disabled.
         /// </summary>
-        [UnityEngine.RuntimeInitializeOnLoadMethod(UnityEngine.RuntimeInitializeLoadType.SubsystemRegistration)]
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
         private static void ResetStatics()
         {
             Instance = null;

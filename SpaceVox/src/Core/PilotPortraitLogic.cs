@@ -37,34 +37,34 @@ namespace SpaceVox.Core
         /// <summary>The signal-loss collapse at <paramref name="age"/> seconds: a flash,
         /// then the picture squashes to a horizontal line, narrows to a dot and fades.
         /// <paramref name="size"/> is a scale pair in card space.</summary>
-        public static void SignalCollapse(float age, out UnityEngine.Vector2 size, out float brightness)
+        public static void SignalCollapse(float age, out Vector2 size, out float brightness)
         {
             brightness = 1f;
             if (age < SignalFlashEnd)
             {
-                size = UnityEngine.Vector2.one;
+                size = Vector2.one;
                 return;
             }
             if (age < SignalLineEnd)
             {
                 // Ease-in, so the thin line is reached fast and held briefly: a linear
                 // crush reads as a slow fade rather than a collapse.
-                float t = UnityEngine.Mathf.InverseLerp(SignalFlashEnd, SignalLineEnd, age);
+                float t = Mathf.InverseLerp(SignalFlashEnd, SignalLineEnd, age);
                 // Only the height shrinks; at the midpoint t is 0.5, t*t is 0.25 and the height is
                 // about 0.76.
-                size = new UnityEngine.Vector2(1f, UnityEngine.Mathf.Lerp(1f, 0.025f, t * t));
+                size = new Vector2(1f, Mathf.Lerp(1f, 0.025f, t * t));
                 return;
             }
             if (age < SignalDotEnd)
             {
-                float t = UnityEngine.Mathf.InverseLerp(SignalLineEnd, SignalDotEnd, age);
+                float t = Mathf.InverseLerp(SignalLineEnd, SignalDotEnd, age);
                 // Now the width shrinks to the same 0.025, leaving a square dot.
-                size = new UnityEngine.Vector2(UnityEngine.Mathf.Lerp(1f, 0.025f, t), 0.025f);
+                size = new Vector2(Mathf.Lerp(1f, 0.025f, t), 0.025f);
                 return;
             }
-            size = new UnityEngine.Vector2(0.025f, 0.025f);
+            size = new Vector2(0.025f, 0.025f);
             // InverseLerp clamps, so brightness holds at 0 after 0.95 s.
-            brightness = 1f - UnityEngine.Mathf.InverseLerp(SignalDotEnd, SignalFadeEnd, age);
+            brightness = 1f - Mathf.InverseLerp(SignalDotEnd, SignalFadeEnd, age);
         }
 
         /// <summary>
@@ -128,7 +128,7 @@ namespace SpaceVox.Core
         {
             if (voxelsLost <= 0) return 0f;
             // With voxels lost, 0.9 hull gives 0.35 and 0.2 hull gives 0.8.
-            return UnityEngine.Mathf.Clamp01(UnityEngine.Mathf.Max(0.35f, 1f - hullFraction));
+            return Mathf.Clamp01(Mathf.Max(0.35f, 1f - hullFraction));
         }
 
         public static int CrackStage(float hullFraction)
@@ -198,7 +198,7 @@ namespace SpaceVox.Core
         public static float ShakeForDamage(float damage, float fullShakeDamage)
         {
             // A zero or negative full-shake value turns shaking off rather than dividing by it.
-            return fullShakeDamage <= 0f ? 0f : UnityEngine.Mathf.Clamp01(damage / fullShakeDamage);
+            return fullShakeDamage <= 0f ? 0f : Mathf.Clamp01(damage / fullShakeDamage);
         }
     }
 }

@@ -58,7 +58,7 @@ namespace SpaceVox.Dynamics
         /// <summary>
         /// Every raised shield, across every ship.
         /// </summary>
-        public static System.Collections.Generic.IReadOnlyList<EnergyShield> Active
+        public static IReadOnlyList<EnergyShield> Active
         {
             get { return activeShields; }
         }

@@ -223,8 +223,7 @@ namespace SpaceVox.Dynamics
             float impulse = breach.type == VoxelType.Energy
                 ? energyDecompressionImpulse
                 : crewDecompressionImpulse;
-            Vector3 localPush = breach.localNormal;
-            Vector3 worldPush = transform.TransformDirection(localPush);
+            Vector3 worldPush = transform.TransformDirection(breach.localNormal);
             // The push acts opposite the breach normal, away from the hole, and off-centre pushes
             // also make the ship spin.
             body.AddForceAtPosition(-worldPush * impulse, breach.worldPosition, ForceMode.Impulse);

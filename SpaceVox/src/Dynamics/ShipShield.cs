@@ -47,7 +47,7 @@ namespace SpaceVox.Dynamics
 
         public static event System.Action<ShipShield> OnAnyRaised;
 
-        [UnityEngine.RuntimeInitializeOnLoadMethod(UnityEngine.RuntimeInitializeLoadType.SubsystemRegistration)]
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
         private static void ResetStatics()
         {
             // Clears handlers left from an earlier play session when domain reload is off.

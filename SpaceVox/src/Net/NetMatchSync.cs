@@ -176,10 +176,8 @@ namespace SpaceVox.Net
             session.Send(PacketType.Loadout, w =>
             {
                 w.WriteValueSafe(json);
-                byte p = (byte)arm.primary;
-                w.WriteValueSafe(p);
-                byte s = (byte)arm.special;
-                w.WriteValueSafe(s);
+                w.WriteValueSafe((byte)arm.primary);
+                w.WriteValueSafe((byte)arm.special);
             }, true);
         }
 
@@ -330,14 +328,12 @@ namespace SpaceVox.Net
             session.Send(PacketType.Voxels, w =>
             {
                 // The count fits a ushort because it is capped at 400.
-                ushort n = (ushort)count;
-                w.WriteValueSafe(n);
+                w.WriteValueSafe((ushort)count);
                 for (int i = 0; i < count; i++)
                 {
                     VoxelEvent e = pending[i];
                     w.WriteValueSafe(e.ship);
-                    byte kind = (byte)e.kind;
-                    w.WriteValueSafe(kind);
+                    w.WriteValueSafe((byte)e.kind);
                     w.WriteValueSafe(e.x);
                     w.WriteValueSafe(e.y);
                     w.WriteValueSafe(e.z);
@@ -384,8 +380,7 @@ namespace SpaceVox.Net
             AlienUfo ufo = match.Ufo;
             session.Send(PacketType.Snapshot, w =>
             {
-                byte n = (byte)count;
-                w.WriteValueSafe(n);
+                w.WriteValueSafe((byte)count);
                 for (int i = 0; i < count; i++)
                 {
                     ShipVoxelBody ship = match.Ships[i];
@@ -622,8 +617,7 @@ namespace SpaceVox.Net
             // DeltaAngle takes the short way round, so going from 350 to 10 degrees turns +20, not
             // -340.
             body.rotation = Quaternion.Euler(0f, 0f, currentZ + turn * PositionBlend);
-            Vector3 v = Vector3.Lerp(body.linearVelocity, new Vector3(velocity.x, velocity.y, 0f), VelocityBlend);
-            body.linearVelocity = v;
+            body.linearVelocity = Vector3.Lerp(body.linearVelocity, new Vector3(velocity.x, velocity.y, 0f), VelocityBlend);
             body.angularVelocity = Vector3.Lerp(body.angularVelocity, new Vector3(0f, 0f, spin), VelocityBlend);
         }
 

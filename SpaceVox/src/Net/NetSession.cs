@@ -294,8 +294,7 @@ namespace SpaceVox.Net
             SetState(SessionState.Joining, "JOINING...");
             try
             {
-                Lobby found = await LobbyService.Instance.JoinLobbyByIdAsync(lobbyId, new JoinLobbyByIdOptions { Player = LocalPlayer() });
-                lobby = found;
+                lobby = await LobbyService.Instance.JoinLobbyByIdAsync(lobbyId, new JoinLobbyByIdOptions { Player = LocalPlayer() });
 
                 DataObject relayCode;
                 // A room without the relay code cannot be reached; it is treated as a join failure
@@ -475,8 +474,7 @@ namespace SpaceVox.Net
             // Starts at 256 bytes and grows up to 64 KiB; a body larger than that fails on write.
             using (FastBufferWriter writer = new FastBufferWriter(256, Allocator.Temp, 65536))
             {
-                byte id = (byte)type;
-                writer.WriteValueSafe(id);
+                writer.WriteValueSafe((byte)type);
                 if (body != null) body(writer);
                 // Reliable packets use fragmented sequenced delivery so they may exceed one
                 // datagram; unreliable ones may be lost but never arrive out of order.

@@ -6,7 +6,7 @@ namespace SpaceVox.VoxelSystem
     /// The gun and the special a ship is built with, as one selection.
     /// </summary>
     [Serializable]
-    public struct ShipArmament : System.IEquatable<ShipArmament>
+    public struct ShipArmament : IEquatable<ShipArmament>
     {
         public PrimaryWeapon primary;
         public SpecialAbility special;

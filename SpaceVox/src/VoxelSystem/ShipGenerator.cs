@@ -1315,7 +1315,7 @@ namespace SpaceVox.VoxelSystem
                 // Rank: interior cells first, then rows nearest the middle,
                 // then columns nearest the centre line, with a little jitter.
                 float score = (IsInterior(blueprint, cell.Key) ? 0f : 100f)
-                    + UnityEngine.Mathf.Abs(cell.Key.y - middleRow)
+                    + Mathf.Abs(cell.Key.y - middleRow)
                     + Mathf.Abs(cell.Key.x) * 0.5f
                     + (float)random.NextDouble() * 0.5f;
                 slots.Add(new EnergySlot { cell = cell.Key, score = score });
