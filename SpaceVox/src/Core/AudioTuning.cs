@@ -121,9 +121,7 @@ namespace SpaceVox.Core
         public static float ThrusterPitch(int activeThrusters, float thrustLevel)
         {
             float strength = ThrusterStrength(activeThrusters);
-            // This reuses WeaponMaxDuration (0.7) as the low pitch end, so changing the weapon's
-            // length cap also shifts the drone's pitch at full strength.
-            return Mathf.Lerp(1.3f, WeaponMaxDuration, strength)
+            return Mathf.Lerp(1.3f, 0.7f, strength)
                    * Mathf.Lerp(0.8f, 1.3f, Mathf.Clamp01(thrustLevel));
         }
     }

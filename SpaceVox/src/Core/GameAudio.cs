@@ -228,7 +228,7 @@ namespace SpaceVox.Core
                 if (LastCueClip != null)
                 {
                     if (cue == SoundCue.DroneLaser || cue == SoundCue.ShieldDeflect)
-                        PlayOn(popSources, ref nextPopVoice, LastCueClip, 0.35f, Jitter(ImpactInterval));
+                        PlayOn(popSources, ref nextPopVoice, LastCueClip, 0.35f, Jitter(0.05f));
                     // Synthesised pops and impacts keep to the burst pool too, like their samples.
                     else if (cue == SoundCue.VoxelPop || cue == SoundCue.DebrisPop || cue == SoundCue.Impact)
                         PlayOn(popSources, ref nextPopVoice, LastCueClip, SynthCueVolume, Jitter(0.02f));
@@ -446,7 +446,7 @@ namespace SpaceVox.Core
                 synthShieldHit = ChipSynth.ToClip("ShieldHit",
                     ChipSynth.RenderPickup(0.5f, ChipSynth.SampleRate), ChipSynth.SampleRate);
             PlayOn(popSources, ref nextPopVoice, synthShieldHit, 0.4f,
-                   Jitter(ImpactInterval));
+                   Jitter(0.05f));
         }
 
         private void HandleVoxelPopped(Vector3 position, VoxelType type, Color color)

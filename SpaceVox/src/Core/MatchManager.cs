@@ -101,7 +101,7 @@ namespace SpaceVox.Core
             velocity = new Vector2(radial.y, -radial.x) * speed;
             // Rotation is the start angle less 180, wrapped into 0-360: a ship at 180 degrees
             // faces 0, and one at 0 degrees faces 180, matching the default spawns.
-            rotation = Mathf.Repeat(angle - FixedStartAngle, 360f);
+            rotation = Mathf.Repeat(angle - 180f, 360f);
         }
 
         /// <summary>

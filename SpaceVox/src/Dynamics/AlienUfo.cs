@@ -607,9 +607,9 @@ namespace SpaceVox.Dynamics
             else if (well != null)
             {
                 // Nothing to chase: holds a loose circle around the planet.
-                Vector2 out2 = position - (Vector2)well.Center;
-                float outLength = Mathf.Max(out2.magnitude, 0.001f);
-                Vector2 away = out2 / outLength;
+                Vector2 fromPlanet = position - (Vector2)well.Center;
+                float outLength = Mathf.Max(fromPlanet.magnitude, 0.001f);
+                Vector2 away = fromPlanet / outLength;
                 Vector2 tangent = new Vector2(-away.y, away.x);
                 // The sign is flipped so that being outside the idle radius pulls it inward. For
                 // example, at 14 from the centre the pull is −0.9; at 8 it is +0.9 outward.
@@ -639,8 +639,8 @@ namespace SpaceVox.Dynamics
         // Skims over the planet rather than flying into it.
         private Vector2 SlideAroundPlanet(GravityWell well, Vector2 desired)
         {
-            Vector2 out2 = position - (Vector2)well.Center;
-            float length = out2.magnitude;
+            Vector2 fromPlanet = position - (Vector2)well.Center;
+            float length = fromPlanet.magnitude;
             float clearance = well.SurfaceRadius + planetClearance;
             // Beyond three units over the clearance the planet is ignored, and at the exact centre
             // there is no outward direction to use.
@@ -649,7 +649,7 @@ namespace SpaceVox.Dynamics
                 return desired;
             }
 
-            Vector2 outward = out2 / length;
+            Vector2 outward = fromPlanet / length;
             float into = Vector2.Dot(desired, outward);
             // Only the inward part of the motion is removed, so motion along the surface is kept.
             if (into < 0f)

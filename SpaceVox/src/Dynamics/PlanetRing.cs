@@ -563,7 +563,7 @@ namespace SpaceVox.Dynamics
             {
                 RingLine line = lines[li];
                 float flat = line.secondary ? secondaryFlatten : flatten;
-                float tilt2 = line.secondary ? secondaryTilt : tilt;
+                float lineTilt = line.secondary ? secondaryTilt : tilt;
                 float dashCount = Mathf.Max(0f, line.dashes);
                 for (int i = 0; i < LineSegments; i++)
                 {
@@ -571,8 +571,8 @@ namespace SpaceVox.Dynamics
                     // line li sits at index li * LineSegments + s, which SegmentFade relies on.
                     float a0 = (i / (float)LineSegments) * Mathf.PI * 2f;
                     float a1 = ((i + 1) / (float)LineSegments) * Mathf.PI * 2f;
-                    Vector2 p0 = EllipsePoint(line.radius, flat, tilt2, a0);
-                    Vector2 p1 = EllipsePoint(line.radius, flat, tilt2, a1);
+                    Vector2 p0 = EllipsePoint(line.radius, flat, lineTilt, a0);
+                    Vector2 p1 = EllipsePoint(line.radius, flat, lineTilt, a1);
                     Vector2 along = (p1 - p0).normalized;
                     Vector2 across = new Vector2(-along.y, along.x) * (lineWidth * 0.5f);
                     // Depth is chosen once per segment from its mid-angle, so a whole quad sits

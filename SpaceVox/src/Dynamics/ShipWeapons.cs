@@ -302,8 +302,8 @@ namespace SpaceVox.Dynamics
                 {
                     // Bolts are centred across the muzzle: three bolts sit at -0.34, 0 and +0.34
                     // along the ship's right.
-                    Vector3 origin2 = origin + across * (b - (bolts - 1) * 0.5f);
-                    Projectile fired = pool.Fire(voxelBody, origin2, inherited + forward * MuzzleSpeedFor(depth), in spec);
+                    Vector3 boltOrigin = origin + across * (b - (bolts - 1) * 0.5f);
+                    Projectile fired = pool.Fire(voxelBody, boltOrigin, inherited + forward * MuzzleSpeedFor(depth), in spec);
                     // Only shrapnel shots are held for a burst on release.
                     if (fired != null && spec.shrapnel > 0)
                         burstable.Add(new LiveShot { shot = fired, launchId = fired.LaunchId });

@@ -147,7 +147,7 @@ namespace SpaceVox.VoxelSystem
                         cooldown = 1, 
                         speed = 1, 
                         lifetime = 1, 
-                        radius = StackDamageStep, 
+                        radius = 0.9f, 
                         brightness = 1, 
                         bolts = 2, 
                         minBlocks = 2
@@ -163,7 +163,7 @@ namespace SpaceVox.VoxelSystem
                         damage = 1.25f, 
                         cooldown = 1.3f, 
                         speed = 1.6f, 
-                        lifetime = StackDamageStep, 
+                        lifetime = 0.9f, 
                         radius = 1.1f, 
                         brightness = 1.5f, 
                         bolts = 1, 
@@ -197,10 +197,10 @@ namespace SpaceVox.VoxelSystem
                         name = "Heavy Focus Beam", 
                         summary = "A near-continuous stream of fast, short-lived bolts.", 
                         damage = 0.4f, 
-                        cooldown = StackCooldownStep, 
+                        cooldown = 0.3f, 
                         speed = 2.6f, 
                         lifetime = 0.45f, 
-                        radius = StackDamageDecay, 
+                        radius = 0.8f, 
                         brightness = 1.4f, 
                         bolts = 1, 
                         minBlocks = 2
@@ -282,7 +282,7 @@ namespace SpaceVox.VoxelSystem
                         summary = "A homing bolt that curves toward the enemy.", 
                         cooldown = 4, 
                         energyCost = 2, 
-                        drawSeconds = StackDamageDecay, 
+                        drawSeconds = 0.8f, 
                         damage = 4, 
                         range = 54
                     };

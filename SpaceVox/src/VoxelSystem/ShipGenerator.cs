@@ -154,9 +154,7 @@ namespace SpaceVox.VoxelSystem
             switch (archetype)
             {
                 case ShipArchetype.Dart:
-                    // This reuses the compact level count, so a Dart's hull cap is 12 shell
-                    // blocks.
-                    return CompactLevels;
+                    return 12;
                 case ShipArchetype.Lance:
                     return 18;
                 case ShipArchetype.Manta:
@@ -863,10 +861,10 @@ namespace SpaceVox.VoxelSystem
                     plan.thrusterInset = 1;
                     break;
                 default: // Bastion
-                    int length2 = Math.Max(7, Range(random, 8, 11) - shrink / 2);
+                    int bastionLength = Math.Max(7, Range(random, 8, 11) - shrink / 2);
                     int yawRows = shrink >= 3 ? 3 : Range(random, 3, 5);
-                    plan.halfWidths = Body(length2, yawRows);
-                    plan.halfWidths[length2 - 1] = yawRows - 1;
+                    plan.halfWidths = Body(bastionLength, yawRows);
+                    plan.halfWidths[bastionLength - 1] = yawRows - 1;
                     plan.halfWidths[0] = yawRows - 1;
                     if (Chance(random, 30))
                     {
@@ -874,13 +872,13 @@ namespace SpaceVox.VoxelSystem
                     }
                     if (shrink < 4 && Chance(random, 30))
                     {
-                        Reshape(plan.halfWidths, Range(random, 2, length2 - 4), Range(random, 2, 3), 1);
+                        Reshape(plan.halfWidths, Range(random, 2, bastionLength - 4), Range(random, 2, 3), 1);
                     }
                     // Bastion always has side crew at ±2. FitHullAroundCrew widens the crew rows
                     // to fit them.
                     plan.sideCrewX = 2;
                     plan.centreCrew = shrink == 0 && random.Next(3) == 0;
-                    plan.crewY = Range(random, FirstCrewRow, length2 - 3);
+                    plan.crewY = Range(random, FirstCrewRow, bastionLength - 3);
                     plan.centreWeaponDepth = shrink >= 4 ? 2 : Range(random, 2, 3);
                     plan.sideWeaponX = Range(random, 2, yawRows);
                     plan.sideWeaponDepth = shrink >= 2 ? 1 : Range(random, 1, 2);
