@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using VoxelType = SpaceVox.VoxelSystem.VoxelType;
-using VoxelPalette = SpaceVox.VoxelSystem.VoxelPalette;
-using GravityWell = SpaceVox.Dynamics.GravityWell;
-using DebrisScoop = SpaceVox.Dynamics.DebrisScoop;
-using ToroidalWrap = SpaceVox.Dynamics.ToroidalWrap;
+using SpaceVox.Dynamics;
+using SpaceVox.VoxelSystem;
 
 namespace SpaceVox.Core
 {

@@ -1,4 +1,3 @@
-using SpaceVox;
 using SpaceVox.Dynamics;
 using SpaceVox.Net;
 using UnityEngine;
@@ -395,7 +394,7 @@ namespace SpaceVox.Core
 
             float quitW = unit * 22f;
             if (ui.Button(new Rect(screenW - quitW - unit * 3f, unit * 1.5f, quitW, unit * 5f),
-                "QUIT GAME", true, false, "Close StarVox. Alt+F4 also works."))
+                GameQuit.Label, true, false, "Close StarVox. Alt+F4 also works."))
             {
                 GameQuit.Request();
             }

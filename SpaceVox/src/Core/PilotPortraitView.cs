@@ -305,12 +305,12 @@ namespace SpaceVox.Core
         static void DrawArcs(Rect area, Vector2[] points)
         {
             float thickness = Mathf.Max(2.0f, area.width * 0.022f);
-            for (int a = 0; a < 3; a++)
-                for (int j = 1; j < 6; j++)
+            for (int a = 0; a < PilotPortraitController.ArcCount; a++)
+                for (int j = 1; j < PilotPortraitController.ArcPoints; j++)
                 {
                     // The buffer must hold at least 18 points: three arcs of six points each, laid
                     // out one after another.
-                    Vector2 p0 = points[a * 6 + j - 1], p1 = points[a * 6 + j];
+                    Vector2 p0 = points[a * PilotPortraitController.ArcPoints + j - 1], p1 = points[a * PilotPortraitController.ArcPoints + j];
                     Vector2 from = new Vector2(p0.x * area.width, p0.y * area.height);
                     Vector2 to = new Vector2(p1.x * area.width, p1.y * area.height);
                     DrawLine(from, to, thickness, ArcColor);

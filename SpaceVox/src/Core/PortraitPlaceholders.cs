@@ -44,12 +44,12 @@ namespace SpaceVox.Core
             new Color(0.95f, 0.80f, 0.30f), // gold
         };
 
-        static readonly Texture2D[] faces = new Texture2D[6];
+        static readonly Texture2D[] faces = new Texture2D[PilotPortraitLogic.MoodCount];
         /// <summary>
         /// Slot 0 stays empty because Crack clamps the stage to 1..3, and each stage is cached in
         /// its own slot.
         /// </summary>
-        static readonly Texture2D[] cracks = new Texture2D[4];
+        static readonly Texture2D[] cracks = new Texture2D[PilotPortraitLogic.CrackStages + 1];
 
         // Static field clearing is disabled under persistent domains, so destroy
         // the cached textures (built with HideFlags.HideAndDontSave, which nothing
@@ -83,7 +83,7 @@ namespace SpaceVox.Core
         {
             // Stages below 1 become 1 and above 3 become 3, so an undamaged stage 0 still returns
             // the lightest crack.
-            stage = Mathf.Clamp(stage, 1, 3);
+            stage = Mathf.Clamp(stage, 1, PilotPortraitLogic.CrackStages);
             if (cracks[stage] == null) cracks[stage] = BuildCrack(stage);
             return cracks[stage];
         }
@@ -194,7 +194,7 @@ namespace SpaceVox.Core
                 // The length runs from 25% to 70% of the width, which is 12 to 33.6 unit steps at
                 // 48 texels.
                 float length = CrackWidth * (0.25f + (float)rng.NextDouble() * 0.45f);
-                var p = @from;
+                var p = from;
                 for (float t = 0f; t < length; t++)
                 {
                     ang += ((float)rng.NextDouble() - 0.5f) * 0.7f;

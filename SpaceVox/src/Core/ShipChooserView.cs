@@ -3,7 +3,6 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using SpaceVox.Dynamics;
 using SpaceVox.VoxelSystem;
-using Voxels = SpaceVox.VoxelSystem.VoxelPalette;
 
 namespace SpaceVox.Core
 {
@@ -381,7 +380,7 @@ namespace SpaceVox.Core
                 }
                 return;
             }
-            if (ui.BigButton(new Rect(bx, by + (buttonHeight + unit * 2f) * 2f, buttonWidth, buttonHeight), "QUIT GAME", ui.badColor, true, "Close StarVox. Alt+F4 also works.")) { GameQuit.Request(); }
+            if (ui.BigButton(new Rect(bx, by + (buttonHeight + unit * 2f) * 2f, buttonWidth, buttonHeight), GameQuit.Label, ui.badColor, true, "Close StarVox. Alt+F4 also works.")) { GameQuit.Request(); }
 
             Tinted(new Rect(0f, by + (buttonHeight + unit * 2f) * 3f, width, unit * 3f), ui.Hint, ui.Centered, ui.textColor);
         }
@@ -605,7 +604,7 @@ namespace SpaceVox.Core
             GUI.Label(new Rect(0f, unit * 1f, width, unit * 6.5f), "SHIPYARD", ui.Title);
             GUI.contentColor = saved;
             Tinted(new Rect(0f, unit * 7.4f, width, unit * 2.6f), "PICK A SHIP FOR EACH PILOT, SET THE MATCH, THEN LAUNCH", ui.Centered, ui.dimTextColor);
-            if (ui.Button(new Rect(width - unit * 25f, unit * 1.5f, unit * 22f, unit * 5f), "QUIT GAME", true, false, "Close StarVox. Alt+F4 also works.")) { GameQuit.Request(); }
+            if (ui.Button(new Rect(width - unit * 25f, unit * 1.5f, unit * 22f, unit * 5f), GameQuit.Label, true, false, "Close StarVox. Alt+F4 also works.")) { GameQuit.Request(); }
 
             float marginX = width * 0.03f;
             float gap = width * 0.015f;
@@ -740,7 +739,7 @@ namespace SpaceVox.Core
             for (int player = 0; player < chooser.PlayerCount; player++)
             {
                 bool ai = chooser.IsAi(player);
-                Color trim = Voxels.TrimForPlayer(player);
+                Color trim = VoxelPalette.TrimForPlayer(player);
                 trim.a = 1f;
                 PointerUi.Fill(new Rect(x, y + unit * 0.8f, unit * 2.2f, unit * 2.2f), trim);
                 Tinted(new Rect(x + unit * 3f, y, unit * 6f, unit * 3.8f), "P" + (player + 1), ui.Bold, ui.textColor);
@@ -940,7 +939,7 @@ namespace SpaceVox.Core
                 RebuildSummary(player);
             }
             float unit = ui.Unit;
-            Color trim = Voxels.TrimForPlayer(player);
+            Color trim = VoxelPalette.TrimForPlayer(player);
             trim.a = 1f;
             ui.Panel(panel, PanelTitle(player), trim);
             float margin = unit * 1.6f;
@@ -1034,7 +1033,7 @@ namespace SpaceVox.Core
             }
 
             float unit = ui.Unit;
-            Color trim = Voxels.TrimForPlayer(player);
+            Color trim = VoxelPalette.TrimForPlayer(player);
             trim.a = 1f;
             ui.Panel(panel, PanelTitle(player), trim);
 
@@ -1141,7 +1140,7 @@ namespace SpaceVox.Core
             y += unit * 3.9f;
             Tinted(new Rect(x, y, inner, unit * 2.4f), specialStats[player], ui.Small, ui.dimTextColor);
             y += unit * 2.5f;
-            Tinted(new Rect(x, y, inner, unit * 2.6f), shieldLines[player], ui.Small, Voxels.Energy);
+            Tinted(new Rect(x, y, inner, unit * 2.6f), shieldLines[player], ui.Small, VoxelPalette.Energy);
             return y + unit * 3f;
         }
 
@@ -1377,7 +1376,7 @@ namespace SpaceVox.Core
             y += unit * 3.5f;
             Tinted(new Rect(column.x, y, column.width, unit * 3.5f), powerLine, ui.Label, report.powerRatio < 1f ? warnColor : ui.textColor);
             y += unit * 3.5f;
-            Tinted(new Rect(column.x, y, column.width, unit * 3f), assemblyShieldLine, ui.Small, Voxels.Energy);
+            Tinted(new Rect(column.x, y, column.width, unit * 3f), assemblyShieldLine, ui.Small, VoxelPalette.Energy);
             y += unit * 4f;
             if (report.IsLegal)
             {
@@ -1487,9 +1486,9 @@ namespace SpaceVox.Core
         {
             if (!VoxelTypeDefaults.IsHull(type))
             {
-                return Voxels.ColorOf(type);
+                return VoxelPalette.ColorOf(type);
             }
-            Color hull = Voxels.HullForPlayer(player) * hullBrightness;
+            Color hull = VoxelPalette.HullForPlayer(player) * hullBrightness;
             hull.a = 1f;
             return hull;
         }

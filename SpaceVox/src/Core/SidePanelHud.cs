@@ -247,7 +247,7 @@ namespace SpaceVox.Core
         void HandleStateChanged(MatchState state)
         {
             if (state != MatchState.RoundOver) { banner = string.Empty; return; }
-            banner = match.LastWinner == -1
+            banner = match.LastWinner == MatchManager.NoWinner
                 ? "DRAW"
                 : "PLAYER " + (match.LastWinner + 1) + " WINS";
         }

@@ -320,7 +320,7 @@ namespace SpaceVox.Core
                 Skip();
 
             var quit = new Rect(width - unit * 25f, unit * 2f, unit * 22f, unit * 5f);
-            if (ui.BigButton(quit, "QUIT GAME", ui.accentColor, true, "Close StarVox. Alt+F4 also works."))
+            if (ui.BigButton(quit, GameQuit.Label, ui.accentColor, true, "Close StarVox. Alt+F4 also works."))
                 GameQuit.Request();
 
             // And the keyboard, in the quietest corner, where it says what the buttons already do.

@@ -99,11 +99,10 @@ namespace SpaceVox.Core
             Vector2 camPos = transform.position;
             int drawn = 0;
 
-            IReadOnlyList<WrapGhost> folders = WrapGhost.All;
-            foreach (WrapGhost folder in folders)
+            foreach (WrapGhost ghost in WrapGhost.All)
             {
-                MeshRenderer renderer = folder.Renderer;
-                Mesh mesh = folder.Mesh;
+                MeshRenderer renderer = ghost.Renderer;
+                Mesh mesh = ghost.Mesh;
                 if (!renderer.enabled || mesh == null || mesh.vertexCount == 0) continue;
 
                 Bounds bounds = renderer.bounds;
@@ -134,7 +133,7 @@ namespace SpaceVox.Core
 
                     // The tile translation is applied in world space after the ship's own
                     // transform.
-                    Matrix4x4 matrix = Matrix4x4.Translate(offset) * folder.transform.localToWorldMatrix;
+                    Matrix4x4 matrix = Matrix4x4.Translate(offset) * ghost.transform.localToWorldMatrix;
                     // Submeshes without a material, or materials beyond the submesh count, are
                     // skipped.
                     int drawableSlots = Mathf.Min(mesh.subMeshCount, materialScratch.Count);
@@ -143,7 +142,7 @@ namespace SpaceVox.Core
                         if (materialScratch[i] == null) continue;
                         var parameters = new RenderParams(materialScratch[i])
                         {
-                            layer = folder.gameObject.layer,
+                            layer = ghost.gameObject.layer,
                             shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off,
                             receiveShadows = false,
                         };

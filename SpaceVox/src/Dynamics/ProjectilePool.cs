@@ -159,7 +159,7 @@ namespace SpaceVox.Dynamics
             // Material is not freed with the scene.
             if (runtimeMaterial == null)
             {
-                var shader = Shader.Find("SpaceVox/Bolt");
+                var shader = Shader.Find(Projectile.BoltShaderName);
                 if (shader == null) shader = Shader.Find("Universal Render Pipeline/Unlit");
                 runtimeMaterial = new Material(shader) { name = "Projectile_Runtime" };
             }
