@@ -694,12 +694,10 @@ namespace SpaceVox.Core
             }
             for (int tier = 0; tier < tierCount; tier++)
             {
-                // Tier index 3 is treated as Open and tier 0 as the starting tier. This wording
-                // assumes the StartTier enum order matches these indices.
-                string detail = (tier == 3 ? "Open" : "Tier " + (tier + 1)) + ": every ship starts with "
+                string detail = ((StartTier)tier == StartTier.Open ? "Open" : "Tier " + (tier + 1)) + ": every ship starts with "
                     + rules.CreditsFor((StartTier)tier) + " credits. Picking a tier restarts the game."
-                    + (tier == 0 ? " Small ships first; grow them with salvage." : string.Empty)
-                    + (tier == 3 ? " Plenty to build and test anything." : string.Empty);
+                    + ((StartTier)tier == StartTier.Tier1 ? " Small ships first; grow them with salvage." : string.Empty)
+                    + ((StartTier)tier == StartTier.Open ? " Plenty to build and test anything." : string.Empty);
                 if (ui.Button(new Rect(x + tier * (tierWidth + tierGap), y, tierWidth, unit * 4.6f),
                         tierLabels[tier], true, (int)chooser.Tier == tier, detail))
                 {
@@ -893,7 +891,7 @@ namespace SpaceVox.Core
         // ----- online seats -----
 
         /// <summary>The portraits from the pilot's own SidePanelHud slot.</summary>
-        private SpaceVox.Core.PilotPortraitSet PortraitSetFor(int player)
+        private PilotPortraitSet PortraitSetFor(int player)
         {
             if (portraitHud == null)
             {
@@ -1047,7 +1045,7 @@ namespace SpaceVox.Core
             float photo = unit * 13f;
             PilotPortraitView.DrawCard(new Rect(x, y, photo, photo), PortraitSetFor(player), PilotMood.Healthy, trim);
 
-            Rect gridRect = new Rect(x + photo + unit * 1.2f, y, inner - photo - unit * 01.2f, unit * 13f);
+            Rect gridRect = new Rect(x + photo + unit * 1.2f, y, inner - photo - unit * 1.2f, unit * 13f);
             PointerUi.Fill(gridRect, gridColor);
             PointerUi.Outline(gridRect, gridLineColor, Mathf.Max(1f, unit * 0.2f));
             ShipBlueprint blueprint = chooser.GetSelection(player);
