@@ -590,7 +590,7 @@ namespace SpaceVox.Dynamics
             {
                 // The delta is the shortest way round the wrapping arena, so a target just across
                 // an edge is chased through the edge and not the long way round.
-                Vector2 toTarget = (Vector2)ToroidalWrap.ShortestDelta(new Vector3(position.x, position.y, 0f), target.Body.worldCenterOfMass, ToroidalWrap.ArenaHalfExtents);
+                Vector2 toTarget = ToroidalWrap.ShortestDelta(new Vector3(position.x, position.y, 0f), target.Body.worldCenterOfMass, ToroidalWrap.ArenaHalfExtents);
                 float distance = toTarget.magnitude;
                 if (distance > 0.001f)
                 {
@@ -677,7 +677,7 @@ namespace SpaceVox.Dynamics
                 return false;
             }
 
-            Vector2 toTarget = (Vector2)ToroidalWrap.ShortestDelta(new Vector3(position.x, position.y, 0f), target.Body.worldCenterOfMass, ToroidalWrap.ArenaHalfExtents);
+            Vector2 toTarget = ToroidalWrap.ShortestDelta(new Vector3(position.x, position.y, 0f), target.Body.worldCenterOfMass, ToroidalWrap.ArenaHalfExtents);
             if (toTarget.magnitude > laserRange)
             {
                 return false;
@@ -810,7 +810,7 @@ namespace SpaceVox.Dynamics
             ShipVoxelBody target = Target;
             if (target != null)
             {
-                aim = (Vector2)target.Body.worldCenterOfMass;
+                aim = target.Body.worldCenterOfMass;
             }
 
             // On the side of the arena across from its target.

@@ -62,7 +62,7 @@ namespace SpaceVox.Dynamics
             hitMask = LayerMask.GetMask(hitLayerNames);
             // An empty mask would let shots hit nothing, so fall back to every layer except layer
             // 2, Unity's built-in Ignore Raycast layer.
-            if (hitMask == 0) hitMask = ~(1 << 2);
+            if (hitMask == 0) hitMask = Physics.DefaultRaycastLayers;
             boltMesh = CreateBoltMesh();
             for (int i = 0; i < prewarm; i++)
                 free.Push(CreatePiece());
