@@ -20,7 +20,7 @@ namespace SpaceVox.Core
             new ShipSpawn { position = new Vector2( 10f, 0f), rotation = 180f, velocity = new Vector2(0f, -7.746f) }
         };
         [Tooltip("Half the arena's width and height. Objects wrap at these edges.")]
-        [SerializeField] private Vector2 arenaHalfExtents = new Vector2(60f, 36f);
+        [SerializeField] private Vector2 arenaHalfExtents = ToroidalWrap.DefaultHalfExtents;
         [Tooltip("Ships start each round on opposite sides of the planet at this " +
                  "distance from it, in a circular orbit. 0 keeps the spawns exactly " +
                  "as set.")]

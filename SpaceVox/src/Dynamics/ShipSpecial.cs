@@ -116,7 +116,7 @@ namespace SpaceVox.Dynamics
         /// A special comes off the same pool as a shot does, at six times its
         /// listed cost. The cooldown is unchanged.
         /// </summary>
-        public float EnergyCost => stats.energyCost * 6f;
+        public float EnergyCost => stats.energyCost * ShipPower.PoolPerPowerUnit;
 
         /// <summary>Direct, and for the AI. Returns whether it went off.</summary>
         public bool TryUse()
