@@ -152,7 +152,7 @@ namespace SpaceVox.VoxelSystem
             // budget it was just given can still be swapped or trimmed down.
             if (countAfter > budget.maxVoxels && countAfter > report.voxelCount)
             {
-                LastRefusal = "Voxel cap reached (" + budget.maxVoxels.ToString() + ")";
+                LastRefusal = "Voxel cap reached (" + budget.maxVoxels + ")";
                 OnRefused?.Invoke();
                 return false;
             }

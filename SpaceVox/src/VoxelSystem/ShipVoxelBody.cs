@@ -1514,12 +1514,12 @@ namespace SpaceVox.VoxelSystem
                 if (type == VoxelType.Core)
                 {
                     material.EnableKeyword("_EMISSION");
-                    material.SetColor("_EmissionColor", VoxelPalette.Core * 0.7f);
+                    material.SetColor("_EmissionColor", VoxelPalette.Core * VoxelPalette.CoreEmission);
                 }
                 else if (type == VoxelType.Crew)
                 {
                     material.EnableKeyword("_EMISSION");
-                    material.SetColor("_EmissionColor", VoxelPalette.CrewGlow * 4f);
+                    material.SetColor("_EmissionColor", VoxelPalette.CrewGlow * VoxelPalette.CrewEmission);
                 }
                 fallbackMaterials[index] = material;
             }
