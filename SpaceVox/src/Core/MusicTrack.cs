@@ -7,11 +7,11 @@ namespace SpaceVox.Core
     {
         /// <summary>No music.</summary>
         None,
-        /// <summary>The title and splash art.</summary>
+        /// <summary>Ship chooser and shipyard.</summary>
         Menu,
         /// <summary>A running match.</summary>
         Battle,
-        /// <summary>Ship chooser and shipyard.</summary>
+        /// <summary>The title and splash art.</summary>
         Intro,
     }
 }

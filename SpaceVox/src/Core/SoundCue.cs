@@ -9,7 +9,7 @@ namespace SpaceVox.Core
         Impact,
         /// <summary>A voxel popping off a hull.</summary>
         VoxelPop,
-        /// <summary>A chunk breaking free.</summary>
+        /// <summary>Loose debris bursting on the planet.</summary>
         DebrisPop,
         /// <summary>Crew lost.</summary>
         CrewBreach,

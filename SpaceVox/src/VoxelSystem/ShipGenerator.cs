@@ -862,10 +862,10 @@ namespace SpaceVox.VoxelSystem
                     break;
                 default: // Bastion
                     int bastionLength = Math.Max(7, Range(random, 8, 11) - shrink / 2);
-                    int yawRows = shrink >= 3 ? 3 : Range(random, 3, 5);
-                    plan.halfWidths = Body(bastionLength, yawRows);
-                    plan.halfWidths[bastionLength - 1] = yawRows - 1;
-                    plan.halfWidths[0] = yawRows - 1;
+                    int bastionHalfWidth = shrink >= 3 ? 3 : Range(random, 3, 5);
+                    plan.halfWidths = Body(bastionLength, bastionHalfWidth);
+                    plan.halfWidths[bastionLength - 1] = bastionHalfWidth - 1;
+                    plan.halfWidths[0] = bastionHalfWidth - 1;
                     if (Chance(random, 30))
                     {
                         TaperNose(plan.halfWidths, 2);
@@ -880,14 +880,14 @@ namespace SpaceVox.VoxelSystem
                     plan.centreCrew = shrink == 0 && random.Next(3) == 0;
                     plan.crewY = Range(random, FirstCrewRow, bastionLength - 3);
                     plan.centreWeaponDepth = shrink >= 4 ? 2 : Range(random, 2, 3);
-                    plan.sideWeaponX = Range(random, 2, yawRows);
+                    plan.sideWeaponX = Range(random, 2, bastionHalfWidth);
                     plan.sideWeaponDepth = shrink >= 2 ? 1 : Range(random, 1, 2);
                     if (shrink == 0 && Chance(random, 35))
                     {
                         plan.outerWeaponX = plan.sideWeaponX > 2 ? plan.sideWeaponX - 1 : plan.sideWeaponX + 1;
                         plan.outerWeaponDepth = 1;
                     }
-                    plan.sideThrusterX = Range(random, 1, yawRows - 1);
+                    plan.sideThrusterX = Range(random, 1, bastionHalfWidth - 1);
                     plan.sideThrusterDepth = shrink >= 4 ? 2 : Range(random, 2, 3);
                     if (shrink == 0 && Chance(random, 30))
                     {
