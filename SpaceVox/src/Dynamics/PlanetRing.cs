@@ -153,21 +153,21 @@ namespace SpaceVox.Dynamics
         /// </summary>
         public static RingLine[] DefaultLines()
         {
-            var cyan = new Color(0.08f, 1f, 0.28f);
-            var magenta = new Color(0.62f, 0.18f, 1f);
-            var teal = new Color(0.05f, 0.8f, 1f);
+            var green = new Color(0.08f, 1f, 0.28f);
+            var violet = new Color(0.62f, 0.18f, 1f);
+            var cyan = new Color(0.05f, 0.8f, 1f);
             var haze = new Color(0.15f, 0.3f, 1f, 0.6f);
             return new[]
             {
                 // The inner band: a solid bright ring.
-                new RingLine { radius = 4.6f, colour = teal, dashes = 0f, fill = 1f },
+                new RingLine { radius = 4.6f, colour = cyan, dashes = 0f, fill = 1f },
                 // The wide outer rings, in opposite directions, broken into dashes
                 // that creep round.
-                new RingLine { radius = 5.3f, colour = cyan, dashes = 7f, fill = 0.9f, drift = 0.05f },
-                new RingLine { radius = 5.9f, colour = magenta, dashes = 11f, fill = 0.82f, drift = -0.04f },
+                new RingLine { radius = 5.3f, colour = green, dashes = 7f, fill = 0.9f, drift = 0.05f },
+                new RingLine { radius = 5.9f, colour = violet, dashes = 11f, fill = 0.82f, drift = -0.04f },
                 // Fine dusty rings further out.
-                new RingLine { radius = 6.6f, colour = cyan, dashes = 46f, fill = 0.55f, drift = 0.35f },
-                new RingLine { radius = 7.3f, colour = magenta, dashes = 64f, fill = 0.42f, drift = -0.3f },
+                new RingLine { radius = 6.6f, colour = green, dashes = 46f, fill = 0.55f, drift = 0.35f },
+                new RingLine { radius = 7.3f, colour = violet, dashes = 64f, fill = 0.42f, drift = -0.3f },
                 // Faint secondary rings at a different tilt.
                 new RingLine { radius = 6.2f, colour = haze, dashes = 0f, fill = 1f, secondary = true },
                 new RingLine { radius = 8.0f, colour = haze, dashes = 0f, fill = 1f, secondary = true },
