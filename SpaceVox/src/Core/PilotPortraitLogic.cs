@@ -1,4 +1,3 @@
-using System;
 using UnityEngine;
 
 namespace SpaceVox.Core

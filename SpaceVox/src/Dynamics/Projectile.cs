@@ -499,7 +499,7 @@ namespace SpaceVox.Dynamics
             pool.NotifyHit(impactPoint, dir);
 
             // A round that stops on a planet throws a flare.
-            if (hit.collider != null && hit.collider.TryGetComponent(out PlanetContact contact))
+            if (hit.collider != null && hit.collider.TryGetComponent(out PlanetContact _))
                 PlanetFlares.TryRaise(impactPoint, dir, 1f, false, null);
 
             pool.Release(this);

@@ -1,4 +1,3 @@
-using SpaceVox.Core;
 using SpaceVox.VoxelSystem;
 using UnityEngine;
 

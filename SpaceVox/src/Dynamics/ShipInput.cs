@@ -1,5 +1,3 @@
-using UnityEngine;
-
 namespace SpaceVox.Dynamics
 {
     /// <summary>

@@ -213,7 +213,7 @@ namespace SpaceVox.VoxelSystem
         }
 
         public IReadOnlyCollection<Vector3Int> CellsOfType(VoxelType type)
-            => type == VoxelType.Empty ? (IReadOnlyCollection<Vector3Int>)Array.Empty<Vector3Int>() : byType[type];
+            => type == VoxelType.Empty ? Array.Empty<Vector3Int>() : byType[type];
 
         // ---- derived data ---------------------------------------------------------------
 
